@@ -1,0 +1,4 @@
+namespace SchiesssportManagerW
+{
+    public enum DisciplineDetailLevel { Unstructured, NumericScoring, FullyModeled }
+}

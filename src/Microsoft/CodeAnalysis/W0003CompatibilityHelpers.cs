@@ -1,0 +1,15 @@
+namespace Microsoft.CodeAnalysis // For EmbeddedAttribute
+{
+    sealed class EmbeddedAttribute : System.Attribute
+    {
+    }
+}
+
+namespace System.Runtime.CompilerServices // For RefSafetyRulesAttribute
+{
+    [AttributeUsage(AttributeTargets.Module, Inherited = false, AllowMultiple = false)]
+    sealed partial class RefSafetyRulesAttribute : Attribute
+    {
+        public RefSafetyRulesAttribute(int version) => Version = version;
+    }
+}

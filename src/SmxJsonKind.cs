@@ -1,0 +1,9 @@
+using System;
+
+namespace SchiesssportManagerW
+{
+    internal enum SmxJsonKind
+    {
+        Object, Array, String, Number, Boolean, Null
+    }
+}
