@@ -8,9 +8,6 @@ using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using SchiesssportManagerW.Models;
-using SchiesssportManagerW.Storage;
-using SchiesssportManagerW.Export;
 
 namespace SchiesssportManagerW
 {

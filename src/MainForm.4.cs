@@ -8,31 +8,6 @@ namespace SchiesssportManagerW
     public partial class MainForm : Form
     {
         private bool readOnlyMode { get; set; }
-        private TextBox txtStartNumber;
-        private TextBox txtFirstName;
-        private TextBox txtLastName;
-        private ComboBox cmbParticipantClub;
-        private Panel pnlSeriesValues;
-        private TextBox txtCalculatedTotal;
-        private CheckBox chkUseCorrectedTotal;
-        private NumericUpDown numCorrectedTotal;
-        private TextBox txtTotalCorrectionReason;
-        private NumericUpDown numTieDistance;
-        private CheckBox chkTieDistanceEntered;
-        private NumericUpDown numManualPriority;
-        private TextBox txtParticipantNote;
-        private bool hasUnsavedChanges;
-        private bool dirtyTrackingEnabled;
-        private DataGridView gridParticipants;
-        private DataGridView gridRanking;
-        private Label lblSummary;
-        private Button btnAddParticipant;
-        private Button btnUpdateParticipant;
-        private Button btnDeleteParticipant;
-        private Button btnClearParticipant;
-        private Button btnParticipantDetails;
-        private int lastSeriesPanelWidth;
-        private bool isLoadingControls;
         private readonly ToolTip fieldToolTip;
         private readonly List<Control> editControls;
 

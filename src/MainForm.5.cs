@@ -412,7 +412,7 @@ namespace SchiesssportManagerW
         }
         
 
-        private Button MakeButton(string text, EventHandler handler, bool primary)
+        private Button MakeButton(string text, EventHandler handler = null, bool primary = false)
         {
             Button b = new Button
             {
@@ -430,7 +430,7 @@ namespace SchiesssportManagerW
             return b;
         }
 
-        private Button MakeHeaderButton(string text, EventHandler handler, bool primary)
+        private Button MakeHeaderButton(string text, EventHandler handler, bool primary = false)
         {
             Button b = new Button
             {

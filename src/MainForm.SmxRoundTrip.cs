@@ -115,7 +115,6 @@ namespace SchiesssportManagerW
             { W500Localization.ShowMessage(exception.Message + W1101RecoverExchange(preWrite, exception, "SMX-Korrektur"), "SMX-Korrektur", MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
 
-        private sealed class W1101PeriodControls { public ComboBox Period; public DateTimePicker From, To; public FlowLayoutPanel Panel; }
         private W1101PeriodControls W1101CreatePeriodControls()
         {
             W1101PeriodControls controls = new W1101PeriodControls

@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Windows.Forms;
 using System.Xml.XPath;
-using SchiesssportManagerR.W2010;
 namespace SchiesssportManagerW {
 sealed class W2103SignedCatalog {
     internal string OriginalText;

@@ -38,6 +38,14 @@ namespace SchiesssportManagerW
             }
         }
 
+        private static bool IsServerEpochActive(long epoch)
+        {
+            lock (gate)
+            {
+                return IsServerEpochActiveLocked(epoch);
+            }
+        }
+
         private static bool IsServerEpochActiveLocked(long epoch)
         {
             return epoch == serverEpoch && !stopping && !shutdownInProgress && activeRole == W6100NetworkRole.Server;

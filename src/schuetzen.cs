@@ -18,7 +18,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Text;
-using System.Windows.Controls;
 using System.Windows.Forms;
 using System.Xml.Serialization;
 
