@@ -84,15 +84,23 @@ namespace SchiesssportManagerW
             text.AppendLine(W500Localization.ProgramText("Die SMX-Datei wurde geprüft und ist importbereit."));
             text.AppendLine();
             text.AppendLine(W500Localization.ProgramText("Absender: ") + (SmxString(sender, "FirstName") + " " + SmxString(sender, "LastName")).Trim() + " (" + SmxPrefer(SmxString(sender, "UserCode"), SmxString(sender, "Id")) + ")");
-            text.AppendLine(W500Localization.ProgramText("Importierte M-Daten") + ": " + package.Get("Records").ArrayItems.Count);
             if (dates.Count > 0) text.AppendLine(W500Localization.ProgramText("Zeitraum: ") + dates[0] + " – " + dates[dates.Count - 1]);
-            text.AppendLine(W500Localization.ProgramText("Schüsse gesamt: ") + package.Get("Records").ArrayItems.Sum(x => SmxInt(x, "ShotCount")));
+            text.AppendLine(W500Localization.ProgramText("Schüsse gesamt: ") + package.Get("Records").ArrayItems.Sum(x => x.Get("ShotCount") != null ? SmxInt(x, "ShotCount") : W1101ShotCount(x.Get("SessionSnapshot"))));
             text.AppendLine(SmxString(package, "Checksum") == "" ? W500Localization.ProgramText("ACHTUNG: Das Paket enthält keine prüfbare SHA-256-Prüfsumme.") : W500Localization.ProgramText("Prüfsumme: ") + SmxString(package, "Checksum"));
             text.AppendLine();
             text.AppendLine(W500Localization.ProgramText("Dubletten werden über UUID und Revision erkannt. Eingehende Datensätze mit gleicher oder älterer Revision werden abgelehnt und im Importprotokoll dokumentiert."));
             text.AppendLine();
             text.Append(W500Localization.ProgramText("M-Daten jetzt in W übernehmen?"));
             return text.ToString();
+        }
+
+        /// <summary>
+        /// Number of shot values in an extended snapshot; 0 without one.
+        /// </summary>
+        private static int W1101ShotCount(SmxJsonNode snapshot)
+        {
+            SmxJsonNode values = snapshot == null ? null : snapshot.Get("shotValues");
+            return values == null ? 0 : values.ArrayItems.Sum(x => x.ArrayItems.Count);
         }
 
         /// <summary>
