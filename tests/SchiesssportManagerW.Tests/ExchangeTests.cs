@@ -149,7 +149,8 @@ namespace SchiesssportManagerW.Tests
 
             Assert.Equal(first.MobileSessions.Select(Key).OrderBy(x => x), second.MobileSessions.Select(Key).OrderBy(x => x));
             Assert.Equal(371m, second.MobileSessions.Single(x => x.Id == "a2").Total);
-            Assert.Equal("Anna Muster", second.Members.Single().FullName);
+            Assert.Equal("Anna Muster", first.Members.Single().FullName);
+            Assert.Equal("shooter-1", second.Members.Single().Id);
         }
 
         [Fact]
