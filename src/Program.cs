@@ -405,4 +405,36 @@ namespace SchiesssportManagerW {
             }
         }
     }
+
+    internal static class Program {
+        [STAThread]
+        private static void Main() {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            try {
+                W1703DataSeparation.ValidateProgramBaseDirectory();
+                W1703InstalledRole.Initialize();
+                // The lease blocks a second start of this installation until the program ends.
+                using (W2520InstallationGuard.Acquire(W1703DataSeparation.ProductRoot)) {
+                    string dataRoot = W1703DataSeparation.DataRoot(W1703EditionConfig.DataSubfolder);
+                    System.IO.Directory.CreateDirectory(dataRoot);
+                    using (Form intro = W1131StartupOptions.ReadVariant(W1131StartupOptions.DefaultSettingsPath) == 1 ? (Form)new W1131CombinedSplashForm() : new W400SplashForm())
+                        intro.ShowDialog();
+                    W500Localization.Initialize(dataRoot, W400DashboardForm.ReadStoredChoice("Language", 0));
+                    W400ThemeManager.SetTheme(W400DashboardForm.ReadStoredChoice("Theme", 0));
+                    W400ThemeManager.StartWatcher();
+                    W6100MultiUser.Initialize(W1703DataSeparation.WCompetitionFile(W1703EditionConfig.DataSubfolder), W1703DataSeparation.SharedFile(W1703EditionConfig.DataSubfolder));
+                    string message;
+                    if (!W6100MultiUser.RequireClientConnectionAtStartup(out message))
+                        throw new W6100W2StartupBlockedException(message);
+                    W6100MultiUser.StartConfiguredRole();
+                    Application.Run(new W400DashboardForm());
+                    W6100MultiUser.ShutdownCleanly();
+                }
+            }
+            catch (Exception ex) {
+                W500Localization.ShowMessage(ex.Message, W1703EditionConfig.ProductTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+        }
+    }
 }

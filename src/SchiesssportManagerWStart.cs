@@ -500,5 +500,85 @@ vereinsMenu.Items.Add(
                 return null;
             }
         }
+
+        public MainForm() : this(false)
+        {
+        }
+
+        /// <summary>
+        /// A dashboard route host stays alive between routes: closing it by the user or by
+        /// "← Zurück" only hides it (OnFormClosing).
+        /// </summary>
+        internal MainForm(bool dashboardRoute)
+        {
+            dashboardRouteHostMode = dashboardRoute;
+            dashboardReusableInstance = dashboardRoute;
+            dataDirectory = W1703DataSeparation.DataRoot(DataSubfolder);
+            dataFile = W1703DataSeparation.WCompetitionFile(DataSubfolder);
+            sharedDataFile = W1703DataSeparation.SharedFile(DataSubfolder);
+            licenseFile = Path.Combine(dataDirectory, "lizenz-w1703.dat");
+            fieldToolTip = new ToolTip();
+            editControls = new List<Control>();
+
+            Text = W1703EditionConfig.ProductTitle + " – " + VersionText;
+            StartPosition = FormStartPosition.CenterScreen;
+            WindowState = FormWindowState.Maximized;
+            MinimumSize = new Size(1024, 720);
+            AutoScaleMode = AutoScaleMode.Dpi;
+
+            InitializeW6400Operations();
+            LoadData();
+            LoadDisciplineCatalog();
+            EvaluateLicense();
+
+            printDocument = new PrintDocument();
+            printDocument.PrintPage += PrintDocument_PrintPage;
+            lblDemoBanner = new Label { Dock = DockStyle.Top, Height = 30, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 10F, FontStyle.Bold), Tag = "NO_LOCALIZE" };
+            lblStatus = new Label { Dock = DockStyle.Bottom, Height = 28, TextAlign = ContentAlignment.MiddleLeft, Tag = "NO_LOCALIZE" };
+            mainLayout = new TableLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(6) };
+            competitionGroupControl = BuildCompetitionGroup();
+            disciplineGroupControl = BuildDisciplineGroup();
+            entryGroupControl = BuildEntryGroup();
+            participantGroupControl = BuildParticipantGridGroup();
+            rankingGroupControl = BuildRankingGroup();
+            // Docking runs from the last added control: header on top, banner below it, status at
+            // the bottom, the groups in the rest.
+            Controls.Add(mainLayout);
+            Controls.Add(lblStatus);
+            Controls.Add(lblDemoBanner);
+            Controls.Add(BuildHeader());
+
+            RefreshHistory();
+            NewCompetition();
+            ApplyLicenseStateToUi();
+
+            Shown += delegate
+            {
+                ApplyResponsiveLayout(true);
+                StartW6100Synchronization();
+                if (licenseReadOnlyMode) ShowExpiredNotice();
+            };
+            Resize += delegate { ApplyResponsiveLayout(false); };
+        }
+
+        /// <summary>
+        /// Called by W400ThemeManager.ShowDialogPrepared before the window is shown: the handle
+        /// is created and the groups are arranged once, so the first paint shows the final layout.
+        /// </summary>
+        internal void PrepareForFirstDisplay()
+        {
+            if (initialDisplayPrepared || preparingInitialDisplay) return;
+            preparingInitialDisplay = true;
+            try
+            {
+                if (!IsHandleCreated) CreateHandle();
+                ApplyResponsiveLayout(true);
+            }
+            finally
+            {
+                preparingInitialDisplay = false;
+                initialDisplayPrepared = true;
+            }
+        }
     }
 }
