@@ -399,8 +399,9 @@ namespace SchiesssportManagerW
             var drive = new DriveInfo(root);
             DriveType driveType = drive.DriveType;
             // Only the fixed drive C: qualifies. The root "C:\" is trimmed to "C:" before the
-            // case-insensitive compare, and a fixed D: is refused.
-            bool isInternalC = driveType == DriveType.Fixed &&
+            // case-insensitive compare, and a fixed D: is refused. Under Unix the file-system root
+            // "/" is the system's fixed drive.
+            bool isInternalC = (Environment.OSVersion.Platform == PlatformID.Unix && root == "/") || driveType == DriveType.Fixed &&
                                string.Equals(root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar), "C:", StringComparison.OrdinalIgnoreCase);
             bool isAllowedRemovable = allowRemovable && driveType == DriveType.Removable;
             if (isInternalC == false && isAllowedRemovable == false)
@@ -679,7 +680,7 @@ namespace SchiesssportManagerW
             }
         }
 
-        private static bool TryDeserialize(string path, out AppData result, out string error)
+        internal static bool TryDeserialize(string path, out AppData result, out string error)
         {
             result = null;
             error = "";
