@@ -30,10 +30,12 @@ namespace SchiesssportManagerW
             string failure;
             try
             {
+                AppData competition = W1703DataSeparation.TryLoad(dataFile);
+                AppData shared = W1703DataSeparation.TryLoad(sharedFile);
                 // Both members must be the generation recorded last; a pair of mixed generations
                 // is never combined.
                 if (!File.Exists(manifest) || (ChecksumMatches(manifest, dataFile) && ChecksumMatches(manifest, sharedFile)))
-                    return W1703DataSeparation.Merge(W1703DataSeparation.TryLoad(dataFile), W1703DataSeparation.TryLoad(sharedFile));
+                    return W1703DataSeparation.Merge(competition, shared);
                 failure = "Die beiden W-Datendateien stammen nicht aus demselben gespeicherten Stand.";
             }
             catch (Exception ex)
