@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace SchiesssportManagerW.Tests
@@ -63,6 +64,24 @@ namespace SchiesssportManagerW.Tests
             AppData loaded = W6100DataSafety.LoadPair(dataFile, sharedFile);
             Assert.Equal("K1", loaded.Competitions[0].Name);
             Assert.Equal("Erika", loaded.Members[0].FirstName);
+        }
+
+        [Fact]
+        public void BackupCopyOf63PassesTheCheckOf64()
+        {
+            // Only the copy helper of 6.3 runs, so the form itself is never constructed or shown.
+            MainForm form = (MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
+            GC.SuppressFinalize(form);
+            string snapshot = W6100DataSafety.CreateVerifiedMergedSnapshot(Sample("K1"), Path.Combine(folder, "Sicherungen"), "W-Sicherung");
+            string target = Path.Combine(folder, "USB", "W-Sicherung.xml");
+
+            string hash = (string)typeof(MainForm).GetMethod("CreateVerifiedBackupCopy", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { snapshot, target });
+
+            Assert.Equal(W1703DataSeparation.Sha256File(target), hash);
+            AppData restored;
+            string error;
+            Assert.True(W6100DataSafety.TryLoadVerifiedFullBackup(target, out restored, out error), error);
+            Assert.Equal("K1", restored.Competitions[0].Name);
         }
 
         [Fact]
