@@ -412,5 +412,40 @@ namespace SchiesssportManagerW
                 }
             }
         }
-    }
+
+        /// <summary>
+        /// The untranslated text of a control, item, column or node. Text keeps the German (or
+        /// original) wording, so every language switch translates from it and not from the text on screen.
+        /// </summary>
+        private sealed class OriginalTextState
+        {
+            public string Text;
+        }
+
+        /// <summary>
+        /// Presence-only marker: the list control or grid already has its formatting handler.
+        /// </summary>
+        private sealed class FormattingMarker
+        {
+        }
+
+        /// <summary>
+        /// All tooltip bindings of one control.
+        /// </summary>
+        private sealed class ToolTipBindingCollection
+        {
+            public readonly System.Collections.Generic.List<ToolTipBinding> Bindings = new System.Collections.Generic.List<ToolTipBinding>();
+        }
+
+        /// <summary>
+        /// One control and tooltip pair with the untranslated tooltip text. The control is held
+        /// weakly so the binding never keeps it alive.
+        /// </summary>
+        private sealed class ToolTipBinding
+        {
+            public WeakReference Control;
+            public ToolTip ToolTip;
+            public string OriginalText;
+        }
+}
 }
