@@ -542,7 +542,7 @@ namespace SchiesssportManagerW
             if (grid == null || grid.Columns.Count < 6) return;
             int available = grid.ClientSize.Width - 2;
             if (available <= 0) return;
-            int dpi = grid.DeviceDpi > 0 ? grid.DeviceDpi : 96;
+            int dpi = W2309DeviceDpi(grid);
             // 8 mm converted to pixels at the grid's dpi (25.4 mm per inch), giving about 30.24 px
             // at 96 dpi.
             float panelMargin = (float)(8d * dpi / 25.4);

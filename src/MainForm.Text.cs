@@ -24,13 +24,23 @@ namespace SchiesssportManagerW
         }
 
         /// <summary>
-        /// The horizontal DPI of the control's surface, or of the screen while the control has no
-        /// handle yet. Anything unreadable counts as 96.
+        /// Control.DeviceDpi where the framework has it (.NET Framework 4.7 and later, not Mono).
+        /// </summary>
+        private static readonly System.Reflection.PropertyInfo W2309DeviceDpiProperty = typeof(Control).GetProperty("DeviceDpi");
+
+        /// <summary>
+        /// The control's DeviceDpi; without it, the horizontal DPI of the control's surface, or of
+        /// the screen while the control has no handle yet. Anything unreadable counts as 96.
         /// </summary>
         internal static int W2309DeviceDpi(Control control)
         {
             try
             {
+                if (control != null && W2309DeviceDpiProperty != null)
+                {
+                    int deviceDpi = (int)W2309DeviceDpiProperty.GetValue(control, null);
+                    if (deviceDpi > 0) return deviceDpi;
+                }
                 if (control != null && !control.IsDisposed && control.IsHandleCreated)
                 {
                     using (Graphics graphics = control.CreateGraphics())

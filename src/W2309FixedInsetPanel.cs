@@ -115,8 +115,8 @@ namespace SchiesssportManagerW
                 }
                 if (keepFixedMargin)
                 {
-                    // A DeviceDpi of 0 is treated as 96, that is, no scaling.
-                    int dpi = DeviceDpi > 0 ? DeviceDpi : 96;
+                    // An unreadable DPI is treated as 96, that is, no scaling.
+                    int dpi = MainForm.W2309DeviceDpi(this);
                     Func<int, int> scale = delegate(int value)
                     {
                         // Halves round up: a margin of 3 at 144 DPI is 4.5 and becomes 5.

@@ -212,9 +212,12 @@ namespace SchiesssportManagerW
                 if (form.Visible) queueFinalFit(true);
             };
             form.VisibleChanged += visibleChanged;
-            // A DPI change only refits and clamps; it does not recentre.
-            DpiChangedEventHandler dpiChanged = delegate { queueFinalFit(false); };
-            form.DpiChanged += dpiChanged;
+            // A DPI change only refits and clamps; it does not recentre. DpiChanged exists from
+            // .NET Framework 4.7 on but not under Mono, so it is bound only where it exists.
+            System.EventHandler refitAfterDpi = delegate { queueFinalFit(false); };
+            System.Reflection.EventInfo dpiEvent = typeof(Form).GetEvent("DpiChanged");
+            Delegate dpiChanged = dpiEvent == null ? null : Delegate.CreateDelegate(dpiEvent.EventHandlerType, refitAfterDpi.Target, refitAfterDpi.Method);
+            if (dpiChanged != null) dpiEvent.AddEventHandler(form, dpiChanged);
             try
             {
                 return owner == null ? form.ShowDialog() : form.ShowDialog(owner);
@@ -227,7 +230,7 @@ namespace SchiesssportManagerW
                 form.Load -= fitAfterLoad;
                 form.Shown -= fitAfterShown;
                 form.VisibleChanged -= visibleChanged;
-                form.DpiChanged -= dpiChanged;
+                if (dpiChanged != null) dpiEvent.RemoveEventHandler(form, dpiChanged);
             }
         }
 

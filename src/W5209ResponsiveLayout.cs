@@ -402,7 +402,7 @@ namespace SchiesssportManagerW {
 
         private static int Scale(Control control, int logical) {
             Form form = control as Form ?? control.FindForm();
-            int dpi = form == null ? 96 : form.DeviceDpi;
+            int dpi = form == null ? 96 : MainForm.W2309DeviceDpi(form);
             // For example 24 logical pixels at 144 DPI gives 36. Without a form 96 DPI is assumed,
             // and the result is at least 1.
             return Math.Max(1, (int)Math.Round(logical * dpi / 96d));
