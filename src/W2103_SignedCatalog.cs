@@ -16,8 +16,8 @@ namespace SchiesssportManagerW
         private static readonly UTF8Encoding Utf8 = new UTF8Encoding(false, true);
         private const string Format = "SCHIESSSPORT-MANAGER-SIGNED-CATALOG";
         private const string KeyId = "MW-CATALOG-2026-09";
-        private const string Modulus = "kjwChlRjHgitjZ9/D7IBX8P+Xl+OzIgS42xA1zBFV8pzsOHBccSMCDoBYYczNkIRgdRasUbczZweypmdC9M+WUN0Uv9aU0/4wPuNy3ZYKfXd5hSUx4N/uh3e7mD2EiZTC3yVvUdl44VT0oHxIV6A37acHsysjuKKh+Ld5w3OyG6+3qwVxpJBhKJUJr/pDbE7CxhgYQIzKIjJum/qb204JoYyp1C7Pt9HmGVykOXz1TpVJedMxLlhraY2Hlq/+FZXFYijWFBcV+K83xTBDmWyjZfYAnMZJHSAf9ttQN6ZeslA95q3kKzzk1o1JrrjNSD6x6yjYaILvw4HcNvMXu/zK2HEB7mjP0ZemL5V9f/Nasxw5qWFAuhYyijf3W8eOVLurJhV5CYsnYeHKm+Axx8fj2KYDJxBv+nKt+8rcS2itoTFmIOFi0g7zvvFzzdJW+Mj8yMSBUV8YSo8NTJGQTC+xLCEghy902u5eWzshBMiTge2HDf+f+qPyW/ZkkE9KPbR";
-        private const string Exponent = "AQAB";
+        internal const string Modulus = "kjwChlRjHgitjZ9/D7IBX8P+Xl+OzIgS42xA1zBFV8pzsOHBccSMCDoBYYczNkIRgdRasUbczZweypmdC9M+WUN0Uv9aU0/4wPuNy3ZYKfXd5hSUx4N/uh3e7mD2EiZTC3yVvUdl44VT0oHxIV6A37acHsysjuKKh+Ld5w3OyG6+3qwVxpJBhKJUJr/pDbE7CxhgYQIzKIjJum/qb204JoYyp1C7Pt9HmGVykOXz1TpVJedMxLlhraY2Hlq/+FZXFYijWFBcV+K83xTBDmWyjZfYAnMZJHSAf9ttQN6ZeslA95q3kKzzk1o1JrrjNSD6x6yjYaILvw4HcNvMXu/zK2HEB7mjP0ZemL5V9f/Nasxw5qWFAuhYyijf3W8eOVLurJhV5CYsnYeHKm+Axx8fj2KYDJxBv+nKt+8rcS2itoTFmIOFi0g7zvvFzzdJW+Mj8yMSBUV8YSo8NTJGQTC+xLCEghy902u5eWzshBMiTge2HDf+f+qPyW/ZkkE9KPbR";
+        internal const string Exponent = "AQAB";
         internal static string Text(SmxJsonNode node, string key)
         {
             SmxJsonNode value = node == null ? null : node.Get(key);
