@@ -177,7 +177,10 @@ namespace SchiesssportManagerW
             {
                 rsa.PersistKeyInCsp = false;
                 rsa.ImportParameters(new RSAParameters { Modulus = Convert.FromBase64String(W2103CatalogExchange.Modulus), Exponent = Convert.FromBase64String(W2103CatalogExchange.Exponent) });
-                if (!rsa.VerifyData(signed, CryptoConfig.MapNameToOID("SHA256"), signature)) throw new InvalidDataException("Die Signatur des Dokumentpakets ist ungültig.");
+                bool valid;
+                try { valid = rsa.VerifyData(signed, CryptoConfig.MapNameToOID("SHA256"), signature); }
+                catch (CryptographicException) { valid = false; }
+                if (!valid) throw new InvalidDataException("Die Signatur des Dokumentpakets ist ungültig.");
             }
             Dictionary<string, object> index = new JavaScriptSerializer().DeserializeObject(new UTF8Encoding(false, true).GetString(manifest)) as Dictionary<string, object>;
             if (index == null || Text(index, "Format") != Format || Text(index, "FormatVersion") != "1.0") throw new InvalidDataException("Der Dokumentindex hat ein unbekanntes Format.");

@@ -1,0 +1,204 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SchiesssportManagerW.Tests
+{
+    public class MenuJobTests : IDisposable
+    {
+        private readonly string temp = Path.Combine(Path.GetTempPath(), "w-menu-tests-" + Guid.NewGuid().ToString("N"));
+
+        public MenuJobTests() { Directory.CreateDirectory(temp); }
+
+        public void Dispose() { try { Directory.Delete(temp, true); } catch { } }
+
+        /// <summary>
+        /// A MainForm whose constructor did not run: only the fields set here are used by the
+        /// helpers under test, none of which touch controls.
+        /// </summary>
+        private MainForm NewMainForm(AppData data)
+        {
+            MainForm form = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
+            // Its base constructor never ran, so it must not reach the finalizer.
+            GC.SuppressFinalize(form);
+            Set(form, "data", data);
+            Set(form, "dataDirectory", temp);
+            Set(form, "dataFile", Path.Combine(temp, "daten.xml"));
+            return form;
+        }
+
+        private static void Set(object target, string field, object value)
+        {
+            typeof(MainForm).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
+        }
+
+        private static object Call(object target, string method, params object[] args)
+        {
+            MethodInfo info = typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .First(m => m.Name == method && m.GetParameters().Length == args.Length);
+            try { return info.Invoke(info.IsStatic ? null : target, args); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+        }
+
+        /// <summary>The same steps ImportMembersCsv runs after the file was chosen.</summary>
+        private static void ImportCsv(MainForm form, AppData data, string path)
+        {
+            string[] lines = (string[])Call(form, "ReadCsvLinesUtf8First", path);
+            List<string> headers = ((List<string>)Call(form, "ParseDelimitedLine", lines[0], ';')).Select(x => W500Localization.Canonical(x.Trim().TrimEnd('*'))).ToList();
+            for (int i = 1; i < lines.Length; i++)
+            {
+                List<string> row = (List<string>)Call(form, "ParseDelimitedLine", lines[i], ';');
+                Dictionary<string, string> v = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                for (int c = 0; c < headers.Count; c++) v[headers[c]] = c < row.Count ? row[c].Trim() : "";
+                string club = (string)Call(form, "Prefer", Call(form, "Value", v, "Verein"), "Gastgeber");
+                MemberRecord existing = (MemberRecord)Call(form, "FindExistingMember", v, club);
+                if (existing == null) { existing = new MemberRecord(); data.Members.Add(existing); }
+                Call(form, "FillMember", existing, v, club, Call(form, "Value", v, "Melde-ID"));
+                Call(form, "AddClub", club);
+            }
+        }
+
+        [Fact]
+        public void CsvMembersAreImportedOnceAndMergedOnRepeat()
+        {
+            AppData data = new AppData();
+            MainForm form = NewMainForm(data);
+            string csv = Path.Combine(temp, "mitglieder.csv");
+            File.WriteAllText(csv, "Melde-ID;Vorname*;Nachname*;Geburtsdatum;Verein;E-Mail\r\nS1;Anna;Adler;1990-03-04;SV Nord;anna@example.org\r\nS2;Bernd;Berg;;SV Nord;\r\n", new UTF8Encoding(true));
+
+            ImportCsv(form, data, csv);
+            Assert.Equal(2, data.Members.Count);
+            MemberRecord anna = data.Members.Single(x => x.FirstName == "Anna");
+            Assert.Equal("04.03.1990", anna.BirthDate);
+            Assert.Equal("SV Nord", anna.Club);
+
+            File.WriteAllText(csv, File.ReadAllText(csv).Replace("Berg;;SV Nord;", "Berg;;SV Nord;bernd@example.org"), new UTF8Encoding(true));
+            ImportCsv(form, data, csv);
+            Assert.Equal(2, data.Members.Count);
+            Assert.Equal("bernd@example.org", data.Members.Single(x => x.FirstName == "Bernd").Email);
+            Assert.Single(data.Clubs, x => x == "SV Nord");
+        }
+
+        [Fact]
+        public void SameNameInAnotherClubOrWithOtherBirthDateIsANewMember()
+        {
+            AppData data = new AppData();
+            data.Members.Add(new MemberRecord { FirstName = "Anna", LastName = "Adler", Club = "SV Nord", BirthDate = "04.03.1990" });
+            MainForm form = NewMainForm(data);
+            Dictionary<string, string> row = new Dictionary<string, string> { { "Vorname", "anna" }, { "Nachname", "ADLER" }, { "Geburtsdatum", "" } };
+            Assert.NotNull(Call(form, "FindExistingMember", row, "sv nord"));
+            Assert.Null(Call(form, "FindExistingMember", row, "SV Süd"));
+            row["Geburtsdatum"] = "05.03.1990";
+            Assert.Null(Call(form, "FindExistingMember", row, "SV Nord"));
+        }
+
+        [Fact]
+        public void ClubTakenFromDirectoryAppearsInClubList()
+        {
+            AppData data = new AppData();
+            data.ClubDirectory.Add(new ClubDirectoryRecord { Id = "c1", Name = "SV Testhausen 1920", City = "Testhausen", Active = true, Revision = 1 });
+            int saves = 0;
+            using (W31ClubDirectoryForm form = new W31ClubDirectoryForm(data, () => saves++, false))
+            {
+                form.Show();
+                All(form).OfType<TextBox>().First().Text = "Testhausen";
+                Button take = All(form).OfType<Button>().Single(b => b.Text == "Ausgewählten Verein übernehmen");
+                using (Timer closer = CloseMessageBoxes()) take.PerformClick();
+                form.Close();
+            }
+            Assert.Contains("SV Testhausen 1920", data.Clubs);
+            Assert.True(saves > 0);
+        }
+
+        [Fact]
+        public void QualityReportNamesPlantedFault()
+        {
+            AppData data = new AppData();
+            data.Members.Add(new MemberRecord { FirstName = "Anna", LastName = "Adler", Club = "SV Nord" });
+            data.StartRegistrations.Add(new StartRegistration { MemberId = "GEISTER-4711", CompetitionName = "Frühjahrspokal", DisciplineCode = "K2" });
+            string report = W5223QualityHardening.BuildAuditReport(NewMainForm(data));
+            Assert.Contains("FEHLER", report);
+            Assert.Contains("GEISTER-4711", report);
+            Assert.DoesNotContain("Keine Fehler gefunden", report);
+        }
+
+        [Fact]
+        public void NewerUpdatePackageIsFoundAndOlderIsNot()
+        {
+            MainForm form = NewMainForm(new AppData());
+            Version installed = MainForm.W6328InstalledInternalVersion;
+            string folder = Path.Combine(temp, "Updates");
+            Directory.CreateDirectory(folder);
+            string newer = Zip(Path.Combine(folder, "paket-a.zip"), "W-Update.txt", "VISIBLE_VERSION=W-1.1.3.2\r\nTECHNICAL_VERSION=" + new Version(installed.Major, installed.Minor, installed.Build + 1, 0));
+            string older = Zip(Path.Combine(folder, "paket-b.zip"), "W-Update.txt", "TECHNICAL_VERSION=" + new Version(installed.Major, installed.Minor, installed.Build - 1, 0));
+            List<string> found = new List<string>();
+            foreach (string file in Directory.GetFiles(folder, "*.zip"))
+            {
+                object[] args = { file, null };
+                MethodInfo read = typeof(MainForm).GetMethod("TryReadW1101PackageVersion", BindingFlags.Instance | BindingFlags.NonPublic);
+                if ((bool)read.Invoke(form, args) && ((Version)args[1]).CompareTo(installed) > 0) found.Add(file);
+            }
+            Assert.Equal(new[] { newer }, found);
+            Assert.DoesNotContain(older, found);
+        }
+
+        [Fact]
+        public void UnsignedDocumentPackageIsRefused()
+        {
+            string package = Path.Combine(temp, "dokumente.wdu");
+            using (ZipArchive zip = new ZipArchive(File.Create(package), ZipArchiveMode.Create))
+            {
+                Write(zip, "W-Dokumente.manifest.json", "{\"Format\":\"W-DOCUMENT-CATALOG\",\"FormatVersion\":\"1.0\",\"Revision\":9,\"Documents\":[{\"LanguageCode\":\"DE\",\"Role\":\"FLYER\",\"RelativePath\":\"DE/Flyer.pdf\",\"Size\":4,\"Pages\":1,\"Sha256\":\"" + new string('0', 64) + "\"}]}");
+                Write(zip, "DE/Flyer.pdf", "%PDF");
+            }
+            W6328DocumentUpdateResult result = W6328DocumentUpdater.Import(package);
+            Assert.True(result.Recognized);
+            Assert.False(result.Success);
+            Assert.Contains("nicht signiert", result.Message);
+
+            // A signature that does not verify is refused the same way.
+            using (ZipArchive zip = new ZipArchive(File.Open(package, FileMode.Open), ZipArchiveMode.Update))
+                using (Stream s = zip.CreateEntry("W-Dokumente.manifest.sig").Open()) s.Write(new byte[384], 0, 384);
+            result = W6328DocumentUpdater.Import(package);
+            Assert.False(result.Success);
+            Assert.Contains("Signatur", result.Message);
+            W6328DocumentCatalog catalog; string error;
+            Assert.False(W6328DocumentUpdater.TryLoadActiveCatalog(out catalog, out error) && catalog.Revision == 9);
+        }
+
+        private static string Zip(string path, string entry, string text)
+        {
+            using (ZipArchive zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create)) Write(zip, entry, text);
+            return path;
+        }
+
+        private static void Write(ZipArchive zip, string name, string text)
+        {
+            using (StreamWriter writer = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false))) writer.Write(text);
+        }
+
+        private static IEnumerable<Control> All(Control parent)
+        {
+            foreach (Control child in parent.Controls) { yield return child; foreach (Control inner in All(child)) yield return inner; }
+        }
+
+        /// <summary>Closes message boxes shown while the returned timer lives.</summary>
+        private static Timer CloseMessageBoxes()
+        {
+            Timer timer = new Timer { Interval = 150 };
+            timer.Tick += delegate
+            {
+                foreach (Form open in Application.OpenForms.Cast<Form>().Where(f => f.GetType().FullName.Contains("MessageBox")).ToList()) open.Close();
+            };
+            timer.Start();
+            return timer;
+        }
+    }
+}
