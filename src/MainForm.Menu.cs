@@ -60,7 +60,7 @@ namespace SchiesssportManagerW
                     startPage.Text = W500Localization.ProgramText("Starts (") + starts.Rows.Count + ")";
                 };
                 FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, Padding = new Padding(0, 8, 0, 0) };
-                Button import = MakeButton("Mitglieder-CSV importieren", delegate { if (ImportMembersCsv()) { reload(); RefreshClubCombos(); } });
+                Button import = MakeButton("Mitglieder-CSV importieren", delegate { if (ImportMembersCsv()) reload(); });
                 Button transfer = MakeButton("Passende Starts in aktuellen Wettkampf übernehmen", delegate { TransferMatchingStartsToCurrentCompetition(); }, true);
                 // The selected members are preselected in the composer; with none selected the
                 // composer opens without preselection.
@@ -75,6 +75,8 @@ namespace SchiesssportManagerW
                 reload();
                 W400ThemeManager.ShowDialogPrepared(form, this);
             }
+            // Imports reached from here or before opening (Excel) may have added clubs.
+            RefreshClubCombos();
         }
 
         /// <summary>
@@ -273,7 +275,7 @@ namespace SchiesssportManagerW
             try
             {
                 Directory.CreateDirectory(folder);
-                Process.Start("explorer.exe", "\"" + folder + "\"");
+                Process.Start(new ProcessStartInfo(folder) { UseShellExecute = true });
             }
             catch (Exception ex) { W500Localization.ShowMessage("Der Dokumentordner konnte nicht geöffnet werden.\n\n" + folder + "\n\n" + ex.Message, "W-11-05-00", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
         }

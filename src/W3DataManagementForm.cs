@@ -68,7 +68,7 @@ namespace SchiesssportManagerW
             try
             {
                 Directory.CreateDirectory(dataDirectory);
-                Process.Start("explorer.exe", "\"" + dataDirectory + "\"");
+                Process.Start(new ProcessStartInfo(dataDirectory) { UseShellExecute = true });
             }
             catch (Exception ex)
             {
