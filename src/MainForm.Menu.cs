@@ -44,13 +44,13 @@ namespace SchiesssportManagerW
                 Action reload = delegate
                 {
                     members.Rows.Clear(); starts.Rows.Clear();
-                    // Starts show the member's current name; a start whose member is gone keeps its
-                    // row with the stored guest club, so it stays visible for correction.
                     foreach (MemberRecord m in data.Members.Where(x => x != null).OrderBy(x => x.Club ?? "", StringComparer.CurrentCultureIgnoreCase).ThenBy(x => x.LastName ?? "", StringComparer.CurrentCultureIgnoreCase).ThenBy(x => x.FirstName ?? "", StringComparer.CurrentCultureIgnoreCase))
                     {
                         int index = members.Rows.Add(m.FullName, m.Club, m.BirthDate, m.Gender, m.MemberNumber, m.Email, m.Phone, m.Active ? W500Localization.ProgramText("Ja") : W500Localization.ProgramText("Nein"));
                         members.Rows[index].Tag = m;
                     }
+                    // Starts show the member's current name; a start whose member is gone keeps its
+                    // row with the stored guest club, so it stays visible for correction.
                     foreach (StartRegistration s in data.StartRegistrations.Where(x => x != null).OrderByDescending(x => x.CompetitionDate).ThenBy(x => x.CompetitionName ?? ""))
                     {
                         MemberRecord m = data.Members.FirstOrDefault(x => x != null && x.Id == s.MemberId);
@@ -67,12 +67,13 @@ namespace SchiesssportManagerW
                 Button mail = MakeButton("Mitglieder per E-Mail informieren", delegate { ShowMemberEmailComposer(form, members.SelectedRows.Cast<DataGridViewRow>().Select(r => r.Tag as MemberRecord).Where(x => x != null).Select(x => x.Id).ToList()); });
                 Button admiral = MakeButton("DSU Admiral-Pokal auswerten", delegate { ShowAdmiralEvaluation(); });
                 Button close = MakeButton("← Zurück", delegate { form.Close(); });
-                import.Enabled = transfer.Enabled = !readOnlyMode;
                 actions.Controls.Add(import); actions.Controls.Add(transfer); actions.Controls.Add(mail); actions.Controls.Add(admiral); actions.Controls.Add(close);
                 root.Controls.Add(actions, 0, 1);
                 W5209ResponsiveLayout.BindWrappedFlowHeight(actions, 92);
                 form.Controls.Add(root);
                 reload();
+                // Nothing is preselected for the e-mail composer until the user selects members.
+                form.Shown += delegate { members.ClearSelection(); };
                 W400ThemeManager.ShowDialogPrepared(form, this);
             }
             // Imports reached from here or before opening (Excel) may have added clubs.
