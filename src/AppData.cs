@@ -17,6 +17,7 @@ namespace SchiesssportManagerW {
         public List<InvitationCampaignRecord> InvitationCampaigns { get; set; }
         public List<DemoGroupRecord> DemoGroups { get; set; }
         public StandSettings Settings { get; set; }
+        public string TrainerName { get; set; }
         /// <summary>
         /// Every list starts empty and Settings gets defaults, so a newly built instance has no
         /// null members. This holds only when the constructor runs; a serializer that skips

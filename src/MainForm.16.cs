@@ -80,13 +80,13 @@ namespace SchiesssportManagerW {
                         CreatorVersion = W1800StandardInfo.ApplicationVersion, CreatedAt = DateTime.Now, Revision = invitation.Revision,
                         Author = data.TrainerName, Location = invitation.Location, CompetitionId = invitation.CompetitionId, CompetitionName = invitation.CompetitionName,
                         CompetitionDate = invitation.CompetitionDate, EntryDeadline = invitation.Deadline == default(DateTime) ? "" : W1800Date.Text(invitation.Deadline),
-                        WithdrawalDeadline = invitation.WithdrawalDeadline == default(DateTime) ? "" : W1800Date.Text(invitation.WithdrawalDeadline),
+                        WithdrawalDeadline = invitation.WithdrawalDeadline,
                         HostClubName = invitation.HostClubName, HostClubId = invitation.HostClubId, HostClubNumber = invitation.HostClubNumber,
                         Federation = invitation.Federation, Disciplines = invitation.Disciplines, TargetSystems = invitation.TargetSystems,
                         OfficialConditions = invitation.OfficialConditions, AllowedDisciplines = new List<string>(invitation.AllowedDisciplines),
                         AllowedClasses = new List<string>(invitation.AllowedClasses), AllowedStarts = new List<string>(invitation.AllowedStarts),
                         SourceSystem = invitation.SourceSystem, SourceFile = invitation.Filename,
-                        GuestClubName = data.ClubName, GuestClubId = data.ConfigurationId, ReturnType = "Submission"
+                        GuestClubName = data.Settings.DefaultHostClub, GuestClubId = W1800Storage.LoadSettings(dataDirectory).LocalClubId, ReturnType = "Submission"
                     };
                     foreach (DataGridViewRow row in grid.Rows) {
                         if (!Convert.ToBoolean(row.Cells["Selected"].Value)) continue;
@@ -99,8 +99,8 @@ namespace SchiesssportManagerW {
                         if (offering != null) startLabel = offering.StartKey;
                         W1800StarterEntry entry = new W1800StarterEntry {
                             ExchangeRecordId = Guid.NewGuid().ToString("N"), RecordId = Guid.NewGuid().ToString("N"), MemberId = member.Id, ExternalMemberId = "member:" + member.Id,
-                            FirstName = member.FirstName, LastName = member.LastName, DateOfBirth = member.Birthdate,
-                            Gender = member.Gender, ClubName = string.IsNullOrWhiteSpace(member.Club) ? data.ClubName : member.Club,
+                            FirstName = member.FirstName, LastName = member.LastName, DateOfBirth = member.BirthDate,
+                            Gender = member.Gender, ClubName = string.IsNullOrWhiteSpace(member.Club) ? data.Settings.DefaultHostClub : member.Club,
                             Discipline = Convert.ToString(row.Cells["Discipline"].Value), ClassName = classCode, StartLabel = startLabel, Team = Convert.ToString(row.Cells["Team"].Value),
                             Status = "" + invitation.CompetitionId + ":" + invitation.DisciplineKey(Convert.ToString(row.Cells["Discipline"].Value)) + ":" +
                                 package.ClassKey(classCode) + ":" + package.StartKey(startLabel)
@@ -110,7 +110,7 @@ namespace SchiesssportManagerW {
                     }
                     if (package.Entries.Count == 0) { W500Localization.ShowMessage("Es wurde kein Schütze ausgewählt."); return; }
                     invitation.GuestClubReservations.Add(new W1800GuestReservation { ClubId = package.GuestClubId, ClubName = package.GuestClubName, PackageId = package.PackageId, State = "Meldung erstellt", UpdatedAt = package.CreatedAt });
-                    W1800Storage.SaveStarterPackage(package, dataDirectory);
+                    W1800Storage.SaveStarterPackage(dataDirectory, package);
                     W1800ExchangeStoreData exchangeStore = W1800Storage.LoadExchangeStore(dataDirectory);
                     if (string.IsNullOrWhiteSpace(invitation.Id)) invitation.Id = invitation.PackageId;
                     if (!exchangeStore.Invitations.Any(existing => existing.PackageId == invitation.PackageId)) exchangeStore.Invitations.Add(invitation);

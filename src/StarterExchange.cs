@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
 
 namespace SchiesssportManagerW
 {
@@ -60,6 +63,9 @@ namespace SchiesssportManagerW
         public string Status { get; set; }
         public DateTime CreatedAt { get; set; }
         public DateTime ModifiedAt { get; set; }
+        public string ExchangeRecordId { get; set; }
+        public string DateOfBirth { get; set; }
+        public string Gender { get; set; }
 
         public W1800StarterEntry()
         {
@@ -104,6 +110,31 @@ namespace SchiesssportManagerW
         public List<W1800StarterEntry> Entries { get; set; }
         public string ChecksumAlgorithm { get; set; }
         public string Checksum { get; set; }
+        public string Id { get; set; }
+        public string LocalCompetitionId { get; set; }
+        public string CreatorApp { get; set; }
+        public string CreatorVersion { get; set; }
+        public string Author { get; set; }
+        public string Location { get; set; }
+        public string EntryDeadline { get; set; }
+        /// <summary>
+        /// Like Deadline, this is DateTime.MinValue unless it is set.
+        /// </summary>
+        public DateTime WithdrawalDeadline { get; set; }
+        public string HostClubNumber { get; set; }
+        public string Federation { get; set; }
+        public string Disciplines { get; set; }
+        public string TargetSystems { get; set; }
+        public string OfficialConditions { get; set; }
+        public string SourceSystem { get; set; }
+        public string SourceFile { get; set; }
+        public string ReturnType { get; set; }
+        /// <summary>
+        /// The file this package was last written to or read from, set by W1800Storage.
+        /// </summary>
+        public string Filename { get; set; }
+        public List<W1800GuestReservation> GuestClubReservations { get; set; }
+        public List<W1800ClassStartOffering> ClassStartOfferings { get; set; }
 
         public W1800StarterPackage()
         {
@@ -119,6 +150,94 @@ namespace SchiesssportManagerW
             Entries = new List<W1800StarterEntry>();
             ChecksumAlgorithm = "SHA-256";
             Checksum = "";
+            GuestClubReservations = new List<W1800GuestReservation>();
+            ClassStartOfferings = new List<W1800ClassStartOffering>();
+        }
+
+        /// <summary>
+        /// Keys compare discipline, class and start texts independent of case, spacing and
+        /// punctuation: "LG 10 m" gives "lg-10-m".
+        /// </summary>
+        public string DisciplineKey(string discipline) { return Key(discipline); }
+        public string ClassKey(string className) { return Key(className); }
+
+        /// <summary>
+        /// A start label offered in ClassStartOfferings yields the key of that offering.
+        /// </summary>
+        public string StartKey(string start)
+        {
+            W1800ClassStartOffering offering = ClassStartOfferings == null ? null : ClassStartOfferings.FirstOrDefault(x => x != null && !string.IsNullOrWhiteSpace(x.StartKey) && string.Equals(x.StartLabel, start, StringComparison.OrdinalIgnoreCase));
+            return offering == null ? Key(start) : offering.StartKey;
+        }
+
+        private static string Key(string text)
+        {
+            StringBuilder key = new StringBuilder();
+            foreach (char c in (text ?? "").Trim().ToLowerInvariant())
+            {
+                if (char.IsLetterOrDigit(c)) key.Append(c);
+                else if (key.Length > 0 && key[key.Length - 1] != '-') key.Append('-');
+            }
+            return key.ToString().TrimEnd('-');
+        }
+    }
+
+    /// <summary>
+    /// One class and start the host offers for a discipline. StartKey is what a submission
+    /// carries for the start.
+    /// </summary>
+    [Serializable]
+    public class W1800ClassStartOffering
+    {
+        public string DisciplineCode { get; set; }
+        public string ClassCode { get; set; }
+        public string StartLabel { get; set; }
+        public string StartKey { get; set; }
+    }
+
+    /// <summary>
+    /// Which guest club holds a submission for an invitation, and in which state.
+    /// </summary>
+    [Serializable]
+    public class W1800GuestReservation
+    {
+        public string ClubId { get; set; }
+        public string ClubName { get; set; }
+        public string PackageId { get; set; }
+        public string State { get; set; }
+        public DateTime UpdatedAt { get; set; }
+    }
+
+    /// <summary>
+    /// Values written into every package this program creates.
+    /// </summary>
+    internal static class W1800StandardInfo
+    {
+        internal static string FormatVersion { get { return "1.0"; } }
+        internal static string CreatorApp { get { return "Schießsport-Manager W"; } }
+        internal static string ApplicationVersion { get { return "W-1.1.3.1"; } }
+    }
+
+    /// <summary>
+    /// Dates inside exchange files are written as yyyy-MM-dd, independent of the UI culture.
+    /// </summary>
+    internal static class W1800Date
+    {
+        internal static string Text(DateTime date) { return date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
+    }
+
+    /// <summary>
+    /// Combo box item for one stored invitation.
+    /// </summary>
+    internal sealed class W1800PackageChoice
+    {
+        internal W1800StarterPackage Package { get; private set; }
+        internal W1800PackageChoice(W1800StarterPackage package) { Package = package; }
+        public override string ToString()
+        {
+            if (Package == null) return "";
+            return Package.CompetitionName + " | " + Package.HostClubName + " | R" + Package.Revision +
+                (Package.Deadline == DateTime.MinValue ? "" : " | Meldefrist " + Package.Deadline.ToString("dd.MM.yyyy"));
         }
     }
 
