@@ -72,9 +72,10 @@ namespace SchiesssportManagerW
                     string[] parts = lines[i].Split(new[] { '|' });
                     Guid id;
                     // Each line is id|license|computer name. The id must be a 32-digit "N" GUID,
-                    // and the name must already be in the form CleanComputerName produces.
+                    // or "browser-" and 32 hex digits as a browser login writes it, and the name
+                    // must already be in the form CleanComputerName produces.
                     // Duplicate ids, compared case-insensitively, reject the whole file.
-                    if (parts.Length != 3 || !Guid.TryParseExact(parts[0], "N", out id)
+                    if (parts.Length != 3 || !Guid.TryParseExact(parts[0].StartsWith("browser-", StringComparison.Ordinal) ? parts[0].Substring(8) : parts[0], "N", out id)
                         || !IsValidIdentifier(parts[1], 96)
                         || parts[2].Length == 0 || parts[2].Length > 64
                         || parts[2] != CleanComputerName(parts[2])
