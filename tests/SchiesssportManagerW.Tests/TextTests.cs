@@ -57,15 +57,24 @@ namespace SchiesssportManagerW.Tests
         public void EveryW6400KeyTheCodeUsesHasAText()
         {
             string src = Path.Combine(ProjectRoot(), "src");
-            Regex indirect = new Regex("(?:\\bLine|SetW6400Help\\([^,()]+,|AppendW6400GlossaryItem\\(text,|NormalizeStringList\\([^;]*,)\\s*\\(?\"([A-Za-z0-9]+)\"(?:,\\s*\"([A-Za-z0-9]+)\")?");
+            // Keys handed on to a helper that looks them up: report lines, field help, glossary items
+            // and list validation errors.
+            Regex[] indirect =
+            {
+                new Regex("\\bLine\\(\"([A-Za-z0-9]+)\""),
+                new Regex("SetW6400Help\\([^,()]+,\\s*\"([A-Za-z0-9]+)\"\\)"),
+                new Regex("AppendW6400GlossaryItem\\(text,\\s*\"([A-Za-z0-9]+)\",\\s*\"([A-Za-z0-9]+)\"\\)"),
+                new Regex("NormalizeStringList\\([^;]*,\\s*\"([A-Za-z0-9]+)\"\\);")
+            };
             HashSet<string> keys = new HashSet<string>(StringComparer.Ordinal);
             foreach (string file in Directory.GetFiles(src, "*.cs"))
             {
                 string code = File.ReadAllText(file);
                 foreach (Match match in Regex.Matches(code, "W6400Text\\.(T|F)\\(\"([^\"]+)\"")) keys.Add(match.Groups[2].Value);
                 if (code.Contains("W6400Text.T(labelKey)") || code.Contains("W6400Text.T(termKey)") || code.Contains("W6400Text.T(textKey)") || code.Contains("W6400Text.T(errorKey)") || code.Contains("SetW6400Help("))
-                    foreach (Match match in indirect.Matches(code))
-                        for (int g = 1; g <= 2; g++) if (match.Groups[g].Success) keys.Add(match.Groups[g].Value);
+                    foreach (Regex pattern in indirect)
+                        foreach (Match match in pattern.Matches(code))
+                            for (int g = 1; g < match.Groups.Count; g++) keys.Add(match.Groups[g].Value);
             }
             Assert.True(keys.Count > 300, "keys found: " + keys.Count);
             List<string> missing = new List<string>();
