@@ -282,7 +282,7 @@ namespace SchiesssportManagerW
             Add("OperationStateConflict", "Hauptdatei und Spiegel der Betriebshistorie widersprechen sich.");
             Add("OperationStateCorrupt", "Die Betriebshistorie ist beschädigt.");
             Add("EventFirstStart", "Erster Start von Version {0}");
-            Add("SummaryVersion", "W-Schießsport-Manager {0} (intern {1})");
+            Add("SummaryVersion", "Schießsport-Manager W {0} (intern {1})");
             Add("BothWorkingFilesPresent", "beide Arbeitsdateien vorhanden");
             Add("WorkingFileMissing", "eine Arbeitsdatei fehlt");
             Add("CheckedDocumentRevision", "{0} Dokumente geprüft, Revision {1}");
