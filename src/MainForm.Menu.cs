@@ -384,12 +384,13 @@ namespace SchiesssportManagerW
                 if (drive.AvailableFreeSpace < 100L * 1024 * 1024) notes.Add(W500Localization.ProgramText("Weniger als 100 MB freier Speicher im Datenlaufwerk."));
             }
             catch (Exception ex) { errors.Add(W500Localization.ProgramText("Datenordner ist nicht beschreibbar: ") + ex.Message); }
-            if (File.Exists(dataFile))
+            // Competitions and shared master data are stored in two files.
+            foreach (string file in new[] { dataFile, sharedDataFile }.Where(x => !string.IsNullOrWhiteSpace(x)))
             {
-                try { text.AppendLine(W500Localization.ProgramText("Datenbank: ") + dataFile + " · " + new FileInfo(dataFile).Length.ToString(CultureInfo.InvariantCulture) + " Byte · SHA-256 " + ComputeSha256(dataFile)); }
-                catch (Exception ex) { errors.Add(W500Localization.ProgramText("Datenbank ist nicht lesbar: ") + ex.Message); }
+                if (!File.Exists(file)) { notes.Add(W500Localization.ProgramText("Noch keine Datenbank vorhanden.") + " " + file); continue; }
+                try { text.AppendLine(W500Localization.ProgramText("Datenbank: ") + file + " · " + new FileInfo(file).Length.ToString(CultureInfo.InvariantCulture) + " Byte · SHA-256 " + ComputeSha256(file)); }
+                catch (Exception ex) { errors.Add(W500Localization.ProgramText("Datenbank ist nicht lesbar: ") + file + " · " + ex.Message); }
             }
-            else notes.Add(W500Localization.ProgramText("Noch keine Datenbank vorhanden."));
             if (!W6328DocumentUpdater.HasInstalledDocumentSet) notes.Add(W500Localization.ProgramText("Handbücher und Flyer sind nicht vollständig installiert (W-11)."));
             if (data.Settings != null && !string.IsNullOrWhiteSpace(data.Settings.BackupFolder) && !Directory.Exists(data.Settings.BackupFolder)) notes.Add(W500Localization.ProgramText("Der gespeicherte Sicherungsordner ist nicht erreichbar: ") + data.Settings.BackupFolder);
 
