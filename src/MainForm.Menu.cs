@@ -253,7 +253,6 @@ namespace SchiesssportManagerW
             string code = (language ?? "").Trim().ToUpperInvariant();
             int dash = code.IndexOfAny(new[] { '-', '_' });
             if (dash > 0) code = code.Substring(0, dash);
-            if (code == "GR") code = "EL";
             return new[] { "DE", "RU", "EN", "NL", "FR", "ES", "PT", "EL" }.Contains(code) ? code : "DE";
         }
 
