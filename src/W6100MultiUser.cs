@@ -222,47 +222,9 @@ namespace SchiesssportManagerW
                 }
                 finally { Array.Clear(pfx, 0, pfx.Length); }
             }
-            else
-            {
-                using (RSA rsa = RSA.Create(2048))
-                {
-                    CertificateRequest request = new CertificateRequest(
-                        "CN=W-Browser-" + Environment.MachineName, rsa,
-                        HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                    request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
-                    request.CertificateExtensions.Add(new X509KeyUsageExtension(
-                        X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
-                    OidCollection serverAuth = new OidCollection();
-                    serverAuth.Add(new Oid("1.3.6.1.5.5.7.3.1"));
-                    request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(serverAuth, true));
-                    SubjectAlternativeNameBuilder san = new SubjectAlternativeNameBuilder();
-                    foreach (string host in browserHosts)
-                    {
-                        IPAddress address;
-                        if (IPAddress.TryParse(host, out address)) san.AddIpAddress(address);
-                        else san.AddDnsName(host);
-                    }
-                    request.CertificateExtensions.Add(san.Build(false));
-                    // NotBefore is set one day back, so clients whose clocks run up to a day
-                    // behind still accept the certificate. It is valid for five years.
-                    using (X509Certificate2 generated = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5)))
-                    {
-                        byte[] pfx = generated.Export(X509ContentType.Pfx, "");
-                        try
-                        {
-                            byte[] protectedBlob = ProtectedData.Protect(pfx, keyScope, DataProtectionScope.CurrentUser);
-                            // Written under a temporary name and then moved. File.Move fails if
-                            // the key file already exists, and this branch runs only when it does
-                            // not.
-                            string temp = keyFile + ".new";
-                            File.WriteAllBytes(temp, protectedBlob);
-                            File.Move(temp, keyFile);
-                            browserCertificate = new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
-                        }
-                        finally { Array.Clear(pfx, 0, pfx.Length); }
-                    }
-                }
-            }
+            // Kept in its own method: a runtime without CertificateRequest (Mono) then fails only
+            // here, and a key file made beforehand still loads.
+            else CreateBrowserCertificateLocked(keyFile, keyScope);
             // The public certificate file is rewritten on every start.
             File.WriteAllBytes(browserCertificateFile, browserCertificate.Export(X509ContentType.Cert));
             var sanExtension = browserCertificate.Extensions.Cast<X509Extension>().FirstOrDefault(x => x.Oid.Value == "2.5.29.17");
@@ -273,6 +235,48 @@ namespace SchiesssportManagerW
             // not start.
             browserHosts.RemoveWhere(host => !certifiedHosts.Contains(host));
             if (browserHosts.Count < 1) throw new InvalidDataException("Browser-Zertifikat passt nicht zum Rechnernamen.");
+        }
+
+        private static void CreateBrowserCertificateLocked(string keyFile, byte[] keyScope)
+        {
+            using (RSA rsa = RSA.Create(2048))
+            {
+                CertificateRequest request = new CertificateRequest(
+                    "CN=W-Browser-" + Environment.MachineName, rsa,
+                    HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
+                request.CertificateExtensions.Add(new X509KeyUsageExtension(
+                    X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, true));
+                OidCollection serverAuth = new OidCollection();
+                serverAuth.Add(new Oid("1.3.6.1.5.5.7.3.1"));
+                request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(serverAuth, true));
+                SubjectAlternativeNameBuilder san = new SubjectAlternativeNameBuilder();
+                foreach (string host in browserHosts)
+                {
+                    IPAddress address;
+                    if (IPAddress.TryParse(host, out address)) san.AddIpAddress(address);
+                    else san.AddDnsName(host);
+                }
+                request.CertificateExtensions.Add(san.Build(false));
+                // NotBefore is set one day back, so clients whose clocks run up to a day
+                // behind still accept the certificate. It is valid for five years.
+                using (X509Certificate2 generated = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5)))
+                {
+                    byte[] pfx = generated.Export(X509ContentType.Pfx, "");
+                    try
+                    {
+                        byte[] protectedBlob = ProtectedData.Protect(pfx, keyScope, DataProtectionScope.CurrentUser);
+                        // Written under a temporary name and then moved. File.Move fails if
+                        // the key file already exists, and this branch runs only when it does
+                        // not.
+                        string temp = keyFile + ".new";
+                        File.WriteAllBytes(temp, protectedBlob);
+                        File.Move(temp, keyFile);
+                        browserCertificate = new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
+                    }
+                    finally { Array.Clear(pfx, 0, pfx.Length); }
+                }
+            }
         }
 
         private static HashSet<string> ReadBrowserCertificateNames(byte[] raw)
