@@ -425,8 +425,13 @@ namespace SchiesssportManagerW {
                     W400ThemeManager.StartWatcher();
                     W6100MultiUser.Initialize(W1703DataSeparation.WCompetitionFile(W1703EditionConfig.DataSubfolder), W1703DataSeparation.SharedFile(W1703EditionConfig.DataSubfolder));
                     string message;
-                    if (!W6100MultiUser.RequireClientConnectionAtStartup(out message))
-                        throw new W6100W2StartupBlockedException(message);
+                    // A W2 that cannot reach W1 may take a new Arbeitsplatz-Code and try once more.
+                    if (!W6100MultiUser.RequireClientConnectionAtStartup(out message)) {
+                        if (W500Localization.ShowMessage(message + "\r\n\r\nArbeitsplatz-Code neu eingeben und einmal erneut versuchen?", W1703EditionConfig.ProductTitle, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
+                            W400DashboardForm.ShowNetworkRoleDialog(null);
+                        if (!W6100MultiUser.RequireClientConnectionAtStartup(out message))
+                            throw new W6100W2StartupBlockedException(message);
+                    }
                     W6100MultiUser.StartConfiguredRole();
                     Application.Run(new W400DashboardForm());
                     W6100MultiUser.ShutdownCleanly();
