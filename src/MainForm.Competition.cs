@@ -22,7 +22,6 @@ namespace SchiesssportManagerW
         {
             if (confirm)
             {
-                if (readOnlyMode) { ShowExpiredNotice(); return; }
                 if (!W1805ConfirmParticipantDraft("Neuer Wettkampf")) return;
                 if (dirtyTrackingEnabled && hasUnsavedChanges && W500Localization.ShowMessage("Ungespeicherte Änderungen verwerfen und einen neuen Wettkampf anlegen?", "Ungespeicherte Änderungen", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
             }

@@ -31,15 +31,17 @@ namespace SchiesssportManagerW
             }
             ReadControlsToCurrent();
             printRows = BuildRanking();
-            if (printDocument == null)
-            {
-                printDocument = new PrintDocument();
-                printDocument.PrintPage += PrintDocument_PrintPage;
-                // Every run (preview and print) starts again with the first row on page 1.
-                printDocument.BeginPrint += delegate { printRowIndex = 0; printPageNumber = 1; };
-            }
+            // Every run (preview and print) starts again with the first row on page 1.
+            printDocument.BeginPrint -= PrintDocument_BeginPrint;
+            printDocument.BeginPrint += PrintDocument_BeginPrint;
             printDocument.DocumentName = W500Localization.ProgramText("Ergebnisliste") + " – " + SafeFileName(current.Name ?? "");
             ShowPrintPreviewWithConfiguredPrinter(printDocument, this, 1100, 850);
+        }
+
+        private void PrintDocument_BeginPrint(object sender, PrintEventArgs e)
+        {
+            printRowIndex = 0;
+            printPageNumber = 1;
         }
 
         /// <summary>
