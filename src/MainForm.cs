@@ -15,7 +15,7 @@ namespace SchiesssportManagerW
 {
     public partial class MainForm : Form
     {
-        private const string VersionText = "W-1.1.3.1";
+        internal const string VersionText = "W-1.1.3.1";
         private const string InternalUpdateVersion = "7.10.1131.0";
         private const string CopyrightText = "© 2026 Fenridor - Software – Urheber und Rechteinhaber. Alle Rechte vorbehalten.";
         private const string DevelopmentShortText = "W-1.1.3.1 / A01131: Eine Demo für Installation, Freischaltung und Updates. M-Austausch, externe Wettkämpfe und persönliche Leistungsentwicklung.";
@@ -27,7 +27,7 @@ namespace SchiesssportManagerW
         private AppData data;
         private CompetitionRecord current;
         private string selectedParticipantId;
-        private DemoLicenseState licenseState;
+        private W1703LicenseStatus licenseState;
         private bool licenseReadOnlyMode;
         private bool isLoadingControls;
         private bool hasUnsavedChanges;

@@ -102,7 +102,7 @@ private static string SettingsPath
 {
 get
 {
-return Path.Combine(W1703DataSeparation.DataRoot(W400Edition.DataSubfolder),"w-ui-preferences.xml");
+return Path.Combine(W1703DataSeparation.DataRoot(W1703EditionConfig.DataSubfolder),"w-ui-preferences.xml");
 }
 }
 

@@ -29,7 +29,7 @@ namespace SchiesssportManagerW
         {
             /* Do not migrate or redirect this value: the selection is already
                stored in this INI file. */
-            get { return Path.Combine(W1703DataSeparation.DataRoot(W400Edition.DataSubfolder), "dashboard-w5201.ini"); }
+            get { return Path.Combine(W1703DataSeparation.DataRoot(W1703EditionConfig.DataSubfolder), "dashboard-w5201.ini"); }
         }
 
         internal static int ReadVariant(string path)

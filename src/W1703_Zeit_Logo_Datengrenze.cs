@@ -74,14 +74,14 @@ namespace SchiesssportManagerW
             // A null code is treated as empty, and surrounding whitespace is ignored. The hash
             // comparison ignores hex letter case.
             string hash = Sha256(code == null ? "" : code.Trim());
-            if (!string.IsNullOrWhiteSpace(W1703EditionConfig.FullCodeHash) && string.Equals(hash, W1703EditionConfig.FullCodeHash, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(W1703EditionConfig.FullVersionHash) && string.Equals(hash, W1703EditionConfig.FullVersionHash, StringComparison.OrdinalIgnoreCase))
             {
                 state.FullVersion = true;
                 state.IsExpired = false;
                 Write(licenseFile, state);
                 return "FULL";
             }
-            if (!string.IsNullOrWhiteSpace(W1703EditionConfig.Code15DaysHash) && string.Equals(hash, W1703EditionConfig.Code15DaysHash, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(W1703EditionConfig.Extension1Hash) && string.Equals(hash, W1703EditionConfig.Extension1Hash, StringComparison.OrdinalIgnoreCase))
             {
                 if (state.ExtensionsUsed >= 1) return "USED1";
                 state.ExtensionsUsed = 1;
@@ -89,7 +89,7 @@ namespace SchiesssportManagerW
                 Write(licenseFile, state);
                 return "EXT1";
             }
-            if (!string.IsNullOrWhiteSpace(W1703EditionConfig.Code5DaysHash) && string.Equals(hash, W1703EditionConfig.Code5DaysHash, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(W1703EditionConfig.Extension2Hash) && string.Equals(hash, W1703EditionConfig.Extension2Hash, StringComparison.OrdinalIgnoreCase))
             {
                 if (state.ExtensionsUsed >= 2) return "USED2";
                 // The 5-day code needs the 15-day code first. Out of order it returns "ORDER" and

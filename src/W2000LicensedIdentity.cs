@@ -26,6 +26,16 @@ namespace SchiesssportManagerW
         internal readonly string Build;
         internal readonly string InstallationId;
         internal readonly DateTime IssuedUtc;
+        /// <summary>
+        /// Set only by the BS-LIZENZ-6 constructor. A BS-LIZENZ-5 identity leaves them null.
+        /// </summary>
+        internal readonly string LicenseFormat;
+        internal readonly string NamePolicy;
+        internal readonly string AddressPolicy;
+        internal readonly string OrganizationPolicy;
+        internal readonly string LogoPolicy;
+        internal readonly byte[] LeftLogoPng;
+        internal readonly byte[] RightLogoPng;
 
         /// <summary>
         /// personal needs at least 12 entries and values at least 9. Indexes are fixed: LicenseId
@@ -40,6 +50,19 @@ namespace SchiesssportManagerW
             OrganizationCity = personal[10]; OrganizationEmail = personal[11];
             CustomerId = values[8]; LicenseId = values[7]; VisibleVersion = values[2]; Build = values[3]; InstallationId = values[5];
             IssuedUtc = issuedUtc;
+        }
+
+        /// <summary>
+        /// BS-LIZENZ-6 adds the signed editing rules and the two signed PNG logos (empty when the
+        /// licence carries none).
+        /// </summary>
+        internal W2000LicensedIdentity(string[] values, string[] personal, DateTime issuedUtc, string licenseFormat,
+            string namePolicy, string addressPolicy, string organizationPolicy, string logoPolicy, byte[] leftLogoPng, byte[] rightLogoPng)
+            : this(values, personal, issuedUtc)
+        {
+            LicenseFormat = licenseFormat;
+            NamePolicy = namePolicy; AddressPolicy = addressPolicy; OrganizationPolicy = organizationPolicy; LogoPolicy = logoPolicy;
+            LeftLogoPng = leftLogoPng ?? new byte[0]; RightLogoPng = rightLogoPng ?? new byte[0];
         }
     }
 }

@@ -199,7 +199,7 @@ namespace SchiesssportManagerW
     internal static class W2500LocalState
     {
         private static readonly object Gate = new object();
-        internal static string Root { get { return Path.Combine(W1703DataSeparation.DataRoot(W400Edition.DataSubfolder), "OneDrive-Zustand"); } }
+        internal static string Root { get { return Path.Combine(W1703DataSeparation.DataRoot(W1703EditionConfig.DataSubfolder), "OneDrive-Zustand"); } }
         private static string PathFor(string name) { return Path.Combine(Root, name); }
         internal static W2500Settings LoadSettings()
         {

@@ -495,7 +495,7 @@ namespace SchiesssportManagerW
                     if (source.Length > 10 * 1024 * 1024) throw new InvalidDataException("Die Bilddatei ist größer als 10 MB.");
                     // Runs before decoding, so a file that later fails to decode has already been
                     // passed here.
-                    W1810LogoTransparency.PreserveOriginal(dialog.FileName, W400Edition.DataSubfolder, "Vereinslogo-" + club.Name);
+                    W1810LogoTransparency.PreserveOriginal(dialog.FileName, W1703EditionConfig.DataSubfolder, "Vereinslogo-" + club.Name);
                     // Image.FromFile holds the file open until disposal, so the nested usings
                     // release it before the record is touched.
                     using (Image image = Image.FromFile(dialog.FileName))

@@ -28,7 +28,7 @@ namespace SchiesssportManagerW
             // before BuildUi.
             W3DataTools.EnsureW3Data(data);
 
-            Text = W400Edition.VersionText + " – " + W500Localization.ProgramText("4.1 Verbände, Organisationen und Mitgliedschaften");
+            Text = MainForm.VersionText + " – " + W500Localization.ProgramText("4.1 Verbände, Organisationen und Mitgliedschaften");
             StartPosition = FormStartPosition.CenterParent;
             AutoScaleMode = AutoScaleMode.Dpi;
             AutoScroll = false;

@@ -152,9 +152,9 @@ namespace SchiesssportManagerW
             {
                 DrawCentered(g, "Schießsport-Manager Wettkampf",
                     titleFont, titleBrush, new RectangleF(50, 48, 1050, 58));
-                DrawCentered(g, W400Edition.VersionText,
+                DrawCentered(g, MainForm.VersionText,
                     versionFont, titleBrush, new RectangleF(50, 105, 1050, 34));
-                DrawCentered(g, W400Edition.EditionText,
+                DrawCentered(g, W1703EditionConfig.EditionText,
                     editionFont, mutedBrush, new RectangleF(50, 139, 1050, 28));
             }
 
@@ -353,7 +353,7 @@ namespace SchiesssportManagerW
             // Any read or parse error falls back to theme 0 instead of stopping the splash.
             try
             {
-                var settings = Path.Combine(W1703DataSeparation.DataRoot(W400Edition.DataSubfolder), "dashboard-w5201.ini");
+                var settings = Path.Combine(W1703DataSeparation.DataRoot(W1703EditionConfig.DataSubfolder), "dashboard-w5201.ini");
                 if (File.Exists(settings))
                     foreach (var line in File.ReadAllLines(settings))
                     {

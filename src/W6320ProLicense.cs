@@ -775,11 +775,11 @@ namespace SchiesssportManagerW
             return true;
         }
 
-        private static bool VerifySignature(byte[] data, byte[] signature)
+        internal static bool VerifySignature(byte[] data, byte[] signature, string modulus = PublicModulus)
         {
             try
             {
-                var parameters = new RSAParameters { Modulus = Convert.FromBase64String(PublicModulus), Exponent = Convert.FromBase64String(PublicExponent) };
+                var parameters = new RSAParameters { Modulus = Convert.FromBase64String(modulus), Exponent = Convert.FromBase64String(PublicExponent) };
                 var cspParameters = new CspParameters();
                 cspParameters.ProviderType = 24; // PROV_RSA_AES: vollständiger SHA-2-Support unter Windows 7/Vista.
                 using (var rsa = new RSACryptoServiceProvider(cspParameters))
@@ -2258,7 +2258,7 @@ namespace SchiesssportManagerW
         /// of UTC, and the unbound form relies on this exact value.
         /// </summary>
         private static string FormatUtc(DateTime value) { return (value == DateTime.MinValue ? DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc) : value.ToUniversalTime()).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture); }
-        private static bool TryParseCanonicalUtc(string text, out DateTime value)
+        internal static bool TryParseCanonicalUtc(string text, out DateTime value)
         {
             value = DateTime.MinValue;
             DateTime parsed;

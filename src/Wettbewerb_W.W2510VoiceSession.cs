@@ -239,7 +239,7 @@ namespace SchiesssportManagerW
         private static string PathName
         {
             // The path is rebuilt on every access.
-            get { return System.IO.Path.Combine(W1703DataSeparation.DataRoot(W400Edition.DataSubfolder), "w-voice-goodie-local.txt"); }
+            get { return System.IO.Path.Combine(W1703DataSeparation.DataRoot(W1703EditionConfig.DataSubfolder), "w-voice-goodie-local.txt"); }
         }
         internal static bool Load() { return Load(PathName); }
         internal static bool Load(string path)
