@@ -130,6 +130,7 @@ namespace SchiesssportManagerW
             if (string.IsNullOrWhiteSpace(member.FullName)) member.LastName = SmxPrefer(SmxString(sender, "Name"), SmxPrefer(senderCode, senderId));
             member.UserCode = SmxPrefer(senderCode, member.UserCode);
             member.ExternalId = SmxPrefer(senderExternal, member.ExternalId);
+            member.MExchangeShooterId = SmxPrefer(senderId, member.MExchangeShooterId);
             if (w1101MemberCounts[0] == 0 && before != member.FirstName + "\n" + member.LastName + "\n" + member.UserCode + "\n" + member.ExternalId) { member.ModifiedAt = DateTime.Now; w1101MemberCounts[1]++; }
             if (externalStatistics.HasValue) member.ExternalResultsInOverallStatistics = externalStatistics.Value;
 

@@ -60,7 +60,7 @@ namespace SchiesssportManagerW
                 if (row.IsNew) row.Replacement.OrganizationCode = W3DataTools.AssignedOrganizationCode(name, row.Replacement.OrganizationCode);
                 row.Identity = row.IsNew ? "new:" + name.ToUpperInvariant() : "id:" + row.TargetId;
                 row.Status = row.Locked ? "Protected" : row.IsNew ? "New" : row.Differences.Count == 0 ? "Identical" : "Conflict";
-                row.Decision = row.Locked ? W2510ClubDecision.Skip : row.Differences.Count == 0 ? W2510ClubDecision.Skip : row.IsNew ? W2510ClubDecision.Apply : W2510ClubDecision.Unresolved;
+                row.Decision = row.Locked ? W2510ClubDecision.Keep : row.Differences.Count == 0 ? W2510ClubDecision.Keep : row.IsNew ? W2510ClubDecision.Apply : W2510ClubDecision.Unresolved;
                 plan.Rows.Add(row);
             }
             if (plan.Rows.Count == 0) throw Error("NoRows");

@@ -193,6 +193,8 @@ namespace SchiesssportManagerW
     {
         public string Id { get; set; }
         public string ExternalId { get; set; }
+        /// <summary>The shooter id of M that an .smx import took this member from.</summary>
+        public string MExchangeShooterId { get; set; }
         public string UserCode { get; set; }
         public string FirstName { get; set; }
         public string LastName { get; set; }
