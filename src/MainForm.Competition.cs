@@ -20,7 +20,8 @@ namespace SchiesssportManagerW
         /// </summary>
         private void NewCompetition(bool confirm)
         {
-            if (confirm)
+            // At start there is no open competition and so nothing to confirm.
+            if (confirm && current != null)
             {
                 if (!W1805ConfirmParticipantDraft("Neuer Wettkampf")) return;
                 if (dirtyTrackingEnabled && hasUnsavedChanges && W500Localization.ShowMessage("Ungespeicherte Änderungen verwerfen und einen neuen Wettkampf anlegen?", "Ungespeicherte Änderungen", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
