@@ -189,8 +189,17 @@ namespace SchiesssportManagerW.Tests
                     Assert.StartsWith("2;\"2\";\"Bernd Berg\";", rows[1]);
                     Assert.StartsWith("3;\"1\";\"Anna Alt\";", rows[2]);
 
-                    // 1.2 and 6.2: after completion no entry is accepted.
+                    // 1.2, then the saved competition is opened again from W-01.20.
                     Call(form, "SaveCurrentCompetition");
+                    string id = current.Id;
+                    Call(form, "NewCompetition", false);
+                    ComboBox history = Get<ComboBox>(form, "cmbHistory");
+                    history.SelectedItem = history.Items.OfType<CompetitionRecord>().Single(x => x.Id == id);
+                    Assert.Equal(id, Get<CompetitionRecord>(form, "current").Id);
+                    Assert.Equal(code + " – Testdisziplin", Get<ComboBox>(form, "cmbDiscipline").Text);
+                    Assert.Equal(3, Get<DataGridView>(form, "gridParticipants").Rows.Count);
+
+                    // 6.2: after completion no entry is accepted.
                     Call(form, "CompleteCompetition");
                     current = Get<CompetitionRecord>(form, "current");
                     Assert.Equal("Abgeschlossen", data.Competitions.Single(x => x.Id == current.Id).Status);
