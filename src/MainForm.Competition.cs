@@ -324,6 +324,14 @@ namespace SchiesssportManagerW
             isLoadingControls = true;
             try { FillChoices(cmbDistance, AllowedStandDistances(), ""); cmbDistance.Text = keep; }
             finally { isLoadingControls = oldLoading; }
+            // The W-02 info line follows a typed distance too (attached once).
+            cmbDistance.TextChanged -= DistanceTextChanged;
+            cmbDistance.TextChanged += DistanceTextChanged;
+        }
+
+        private void DistanceTextChanged(object sender, EventArgs e)
+        {
+            CheckStandAvailability();
         }
 
         /// <summary>

@@ -255,6 +255,9 @@ namespace SchiesssportManagerW
             string caption = own ? "Eigene Disziplin" : "Disziplin";
             lblDiscipline.Text = "W-02.50  " + W500Localization.ProgramText(caption) + (string.IsNullOrWhiteSpace(GetFieldHelp("Disziplin")) ? "" : "  [?]");
             lblDiscipline.ForeColor = own ? Color.FromArgb(30, 64, 175) : Color.FromArgb(15, 23, 42);
+            // Typing an own discipline replaces the summary of the profile chosen before.
+            if (own && !isLoadingControls && !suppressProfileApplication && txtProfileSummary != null)
+                txtProfileSummary.Text = W500Localization.ProgramText("Eigene Disziplin: Bezeichnung, Entfernung und Wertungsdaten frei eintragen.");
         }
 
         /// <summary>
