@@ -170,7 +170,7 @@ namespace SchiesssportManagerW.Tests
 
         private static string ProjectRoot()
         {
-            DirectoryInfo folder = new DirectoryInfo(Path.GetDirectoryName(typeof(TextTests).Assembly.Location));
+            DirectoryInfo folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (folder != null && !File.Exists(Path.Combine(folder.FullName, "SchiesssportManagerW.csproj"))) folder = folder.Parent;
             Assert.NotNull(folder);
             return folder.FullName;
