@@ -533,23 +533,28 @@ vereinsMenu.Items.Add(
 
             printDocument = new PrintDocument();
             printDocument.PrintPage += PrintDocument_PrintPage;
-            lblDemoBanner = new Label { Dock = DockStyle.Top, Height = 30, TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 10F, FontStyle.Bold), Tag = "NO_LOCALIZE" };
-            lblStatus = new Label { Dock = DockStyle.Bottom, Height = 28, TextAlign = ContentAlignment.MiddleLeft, Tag = "NO_LOCALIZE" };
+            lblDemoBanner = new Label { Dock = DockStyle.Fill, MinimumSize = new Size(0, 30), TextAlign = ContentAlignment.MiddleCenter, Font = new Font("Segoe UI", 10F, FontStyle.Bold), Tag = "NO_LOCALIZE" };
+            lblStatus = new Label { Dock = DockStyle.Fill, MinimumSize = new Size(0, 28), TextAlign = ContentAlignment.MiddleLeft, Tag = "NO_LOCALIZE" };
             mainLayout = new TableLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(6) };
             competitionGroupControl = BuildCompetitionGroup();
             disciplineGroupControl = BuildDisciplineGroup();
             entryGroupControl = BuildEntryGroup();
             participantGroupControl = BuildParticipantGridGroup();
             rankingGroupControl = BuildRankingGroup();
-            // Docking runs from the last added control: header on top, banner below it, status at
-            // the bottom, the groups in the rest.
-            Controls.Add(mainLayout);
-            Controls.Add(lblStatus);
-            Controls.Add(lblDemoBanner);
-            Controls.Add(BuildHeader());
+            // Header, demo banner, the five groups (arranged by ApplyResponsiveLayout), status line.
+            TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 4 };
+            root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            root.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+            root.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            root.Controls.Add(BuildHeader(), 0, 0);
+            root.Controls.Add(lblDemoBanner, 0, 1);
+            root.Controls.Add(mainLayout, 0, 2);
+            root.Controls.Add(lblStatus, 0, 3);
+            Controls.Add(root);
 
             RefreshHistory();
-            NewCompetition();
+            NewCompetition(false);
             ApplyLicenseStateToUi();
 
             Shown += delegate
