@@ -101,19 +101,16 @@ namespace SchiesssportManagerW
         {
             if (host == null || host.IsDisposed)
                 host = new MainForm(true);
-            Hide();
-            try
+            if (target == "main")
             {
-                if (target == "main")
-                    W400ThemeManager.ShowDialogPrepared(host, this);
-                else
-                    host.OpenDashboardTarget(target);
+                W400ThemeManager.ShowDialogPrepared(host, this);
+                // The work window only hides itself on "← Zurück"; Mono then leaves its owner
+                // disabled.
+                Enabled = true;
             }
-            finally
-            {
-                Show();
-                UpdateNetworkLine();
-            }
+            else
+                host.OpenDashboardTarget(target);
+            UpdateNetworkLine();
         }
 
         private static int CurrentThemeIndex()
