@@ -225,7 +225,7 @@ namespace SchiesssportManagerW
             txtGuestClubSummary.Visible = multiple;
             btnEditGuestClubs.Visible = multiple;
             if (multiple) txtGuestClubSummary.BringToFront(); else cmbGuestClub.BringToFront();
-            if (lblGuestClubs != null) lblGuestClubs.Text = "W-01.60  " + W500Localization.ProgramText(multiple ? "Gastvereine" : "Gastverein");
+            if (lblGuestClubs != null) lblGuestClubs.Text = "W-01.60  " + W500Localization.ProgramText(multiple ? "Gastvereine" : "Gastverein") + (string.IsNullOrWhiteSpace(GetFieldHelp("Gastvereine")) ? "" : "  [?]");
             UpdateGuestClubSummary();
         }
 
