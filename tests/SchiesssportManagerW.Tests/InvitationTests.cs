@@ -35,7 +35,7 @@ namespace SchiesssportManagerW.Tests
 
         /// <summary>
         /// Runs the 8.0 job ExecuteW2007Campaign on a main window without its start-up (read-only,
-        /// so SaveData writes nothing) and closes the closing message box from a timer.
+        /// so SaveData writes nothing) and closes message boxes from a timer.
         /// </summary>
         private AppData RunCampaign(InvitationCampaignRecord campaign)
         {
@@ -51,7 +51,11 @@ namespace SchiesssportManagerW.Tests
             {
                 using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 })
                 {
-                    timer.Tick += (s, e) => { foreach (Form open in Application.OpenForms.Cast<Form>().Where(x => !x.InvokeRequired).ToArray()) open.Close(); };
+                    timer.Tick += (s, e) =>
+                    {
+                        foreach (Form open in Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name.Contains("MessageBox")).ToArray())
+                            if (open.InvokeRequired) open.BeginInvoke((Action)open.Close); else open.Close();
+                    };
                     timer.Start();
                     try { typeof(MainForm).GetMethod("ExecuteW2007Campaign", flags).Invoke(form, new object[] { campaign }); }
                     catch (TargetInvocationException ex) { error = ex.InnerException; }
