@@ -33,6 +33,7 @@ namespace SchiesssportManagerW
         private readonly Button themeButton;
         private readonly Button languageButton;
         private readonly Timer networkTimer;
+        private readonly List<KeyValuePair<Control, Func<string>>> texts = new List<KeyValuePair<Control, Func<string>>>();
 
         internal W400DashboardForm()
         {
@@ -58,10 +59,14 @@ namespace SchiesssportManagerW
                 if (routeGroup != group)
                 {
                     group = routeGroup;
-                    routes.Controls.Add(new Label { Text = W2530Navigation.T(group), AutoSize = true, Font = new Font("Segoe UI", 11F, FontStyle.Bold), Margin = new Padding(3, 12, 3, 4), Tag = "NO_LOCALIZE" });
+                    string groupTitle = group;
+                    Label groupLabel = new Label { AutoSize = true, Font = new Font("Segoe UI", 11F, FontStyle.Bold), Margin = new Padding(3, 12, 3, 4), Tag = "NO_LOCALIZE" };
+                    texts.Add(new KeyValuePair<Control, Func<string>>(groupLabel, () => W2530Navigation.T(groupTitle)));
+                    routes.Controls.Add(groupLabel);
                 }
-                string target = route[0];
-                Button button = new Button { Text = number + "  " + W2530Navigation.T(route[1]), Width = 420, Height = 40, TextAlign = ContentAlignment.MiddleLeft, Tag = "NO_LOCALIZE" };
+                string target = route[0], title = route[1];
+                Button button = new Button { Width = 420, Height = 40, TextAlign = ContentAlignment.MiddleLeft, Tag = "NO_LOCALIZE" };
+                texts.Add(new KeyValuePair<Control, Func<string>>(button, () => number + "  " + W2530Navigation.T(title)));
                 button.Click += delegate { OpenRoute(target); };
                 routes.Controls.Add(button);
                 W1101UiSettings.RegisterNavigation(button, target == "communications" ? "invitations" : target);
@@ -75,10 +80,18 @@ namespace SchiesssportManagerW
             themeButton = new Button { Width = 230, Height = 40 };
             themeButton.Click += delegate { W400ThemeManager.SetTheme((CurrentThemeIndex() + 1) % W400ThemeManager.ThemeCount); SaveChoices(); UpdateChoiceTexts(); };
             languageButton = new Button { Width = 260, Height = 40 };
-            languageButton.Click += delegate { W500Localization.SetLanguage((W500Localization.CurrentIndex + 1) % W500Localization.LanguageCount); SaveChoices(); UpdateChoiceTexts(); };
-            Button roleButton = new Button { Text = "Netzwerkrolle", Width = 180, Height = 40 };
+            ContextMenuStrip languages = new ContextMenuStrip();
+            for (int i = 0; i < W500Localization.LanguageCount; i++)
+            {
+                int index = i;
+                languages.Items.Add(W500Localization.LanguageName(i), null, delegate { W500Localization.SetLanguage(index); SaveChoices(); UpdateChoiceTexts(); });
+            }
+            languageButton.Click += delegate { languages.Show(languageButton, new Point(0, languageButton.Height)); };
+            Button roleButton = new Button { Width = 180, Height = 40, Tag = "NO_LOCALIZE" };
+            texts.Add(new KeyValuePair<Control, Func<string>>(roleButton, () => W500Localization.ProgramText("Netzwerkrolle")));
             roleButton.Click += delegate { ShowNetworkRoleDialog(this); UpdateNetworkLine(); };
-            Button exit = new Button { Text = W1132DashboardText.Exit, Width = 150, Height = 40, Tag = "NO_LOCALIZE" };
+            Button exit = new Button { Width = 150, Height = 40, Tag = "NO_LOCALIZE" };
+            texts.Add(new KeyValuePair<Control, Func<string>>(exit, () => W1132DashboardText.Exit));
             exit.Click += delegate { Close(); };
             bottom.Controls.AddRange(new Control[] { themeButton, languageButton, roleButton, exit });
             root.Controls.Add(bottom, 0, 3);
@@ -122,6 +135,7 @@ namespace SchiesssportManagerW
 
         private void UpdateChoiceTexts()
         {
+            foreach (KeyValuePair<Control, Func<string>> text in texts) text.Key.Text = text.Value();
             themeButton.Text = W500Localization.T("Farbe: " + W400ThemeManager.Current.Name);
             languageButton.Text = W500Localization.T("Sprache: " + W500Localization.CurrentLanguageName);
         }

@@ -197,6 +197,11 @@ namespace SchiesssportManagerW
             get { return Codes.Length; }
         }
 
+        internal static string LanguageName(int index)
+        {
+            return Names[Math.Max(0, Math.Min(index, Names.Length - 1))];
+        }
+
         private static void ApplyLanguageCulture()
         {
             try
