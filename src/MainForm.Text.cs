@@ -27,10 +27,11 @@ namespace SchiesssportManagerW
         /// Control.DeviceDpi where the framework has it (.NET Framework 4.7 and later, not Mono).
         /// </summary>
         private static readonly System.Reflection.PropertyInfo W2309DeviceDpiProperty = typeof(Control).GetProperty("DeviceDpi");
+        private static int w2309ScreenDpi;
 
         /// <summary>
-        /// The control's DeviceDpi; without it, the horizontal DPI of the control's surface, or of
-        /// the screen while the control has no handle yet. Anything unreadable counts as 96.
+        /// The control's DeviceDpi; where the framework has none, the screen's horizontal DPI, read
+        /// once. Anything unreadable counts as 96.
         /// </summary>
         internal static int W2309DeviceDpi(Control control)
         {
@@ -41,16 +42,14 @@ namespace SchiesssportManagerW
                     int deviceDpi = (int)W2309DeviceDpiProperty.GetValue(control, null);
                     if (deviceDpi > 0) return deviceDpi;
                 }
-                if (control != null && !control.IsDisposed && control.IsHandleCreated)
+                if (w2309ScreenDpi <= 0)
                 {
-                    using (Graphics graphics = control.CreateGraphics())
-                        if (graphics.DpiX > 0) return (int)Math.Round(graphics.DpiX);
+                    using (Graphics screen = Graphics.FromHwnd(IntPtr.Zero))
+                        w2309ScreenDpi = screen.DpiX > 0 ? (int)Math.Round(screen.DpiX) : 96;
                 }
-                using (Graphics screen = Graphics.FromHwnd(IntPtr.Zero))
-                    if (screen.DpiX > 0) return (int)Math.Round(screen.DpiX);
+                return w2309ScreenDpi;
             }
-            catch { }
-            return 96;
+            catch { return 96; }
         }
 
         /// <summary>
