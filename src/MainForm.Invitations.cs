@@ -21,7 +21,6 @@ namespace SchiesssportManagerW
                 Tuple.Create<string, EventHandler>("8.1 " + W2007Text.T("Neue Einladung erstellen"), (a,b)=>ShowW2007InvitationWizard()),
                 Tuple.Create<string, EventHandler>("8.5 " + W2007Text.T("Versandstatus und Rückmeldungen"), (a,b)=>ShowW2007CampaignOverview(false)),
                 Tuple.Create<string, EventHandler>("8.6 " + W2007Text.T("Erinnerungen und Fristen"), (a,b)=>ShowW2007CampaignOverview(true)),
-                Tuple.Create<string, EventHandler>("8.7 " + W500Localization.ProgramText("Aufbewahrung archivieren"), (a,b)=>CleanupW2007Retention()),
                 Tuple.Create<string, EventHandler>("2.2 " + W2007Text.T("W-zu-W-/Excel-Starterlistenaustausch"), (a,b)=>ShowW1800StarterExchange()),
                 Tuple.Create<string, EventHandler>("9.1 " + W2007Text.T("Vereinsverzeichnis und Kontaktdaten"), (a,b)=>ShowClubDirectory()),
                 Tuple.Create<string, EventHandler>("9.7 " + W2007Text.T("E-Mail- und Ausgabeeinstellungen"), (a,b)=>ShowW2007CommunicationSettings())
