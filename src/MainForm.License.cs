@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace SchiesssportManagerW
@@ -50,15 +51,15 @@ namespace SchiesssportManagerW
                 layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
                 TextBox info = new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Font = new Font("Segoe UI", 10F), Tag = "NO_LOCALIZE;NO_NUMBER" };
                 FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, WrapContents = true, Tag = "NO_LOCALIZE;NO_NUMBER" };
-                Action refresh = () => info.Text = string.Join("\r\n",
+                Action refresh = () => info.Text = string.Join("\r\n", new[] {
                     W1130ActivationGuide.LicenseCenterStatusText(),
                     LicenseStatusText(),
-                    W1101LicenseMove.IsDeactivated ? W1101LicenseWords.Inactive : "",
+                    W1101LicenseMove.IsDeactivated ? W1101LicenseWords.Inactive : null,
                     "",
                     W500Localization.T("Ausgabe") + ": " + W1703EditionConfig.EditionName + " · " + W500Localization.ProgramText(W1703EditionConfig.EditionText),
                     W1101LicenseWords.L("Lizenznehmer", "Лицензиат", "Licensee", "Licentiehouder", "Titulaire de la licence", "Titular de la licencia", "Titular da licença", "Κάτοχος άδειας") + ": " + W1703EditionConfig.LegalLicenseeName,
                     W500Localization.T("Arbeitsplätze") + ": " + W6320ProLicense.StatusText,
-                    W1101LicenseWords.L("Installations-ID", "ID установки", "Installation ID", "Installatie-ID", "ID d’installation", "ID de instalación", "ID da instalação", "Αναγνωριστικό εγκατάστασης") + ": " + W6320ProLicense.InstallationId);
+                    W1101LicenseWords.L("Installations-ID", "ID установки", "Installation ID", "Installatie-ID", "ID d’installation", "ID de instalación", "ID da instalação", "Αναγνωριστικό εγκατάστασης") + ": " + W6320ProLicense.InstallationId }.Where(line => line != null));
                 Action<string, Action> addButton = (text, action) =>
                 {
                     Button button = new Button { Text = text, AutoSize = true, MinimumSize = new Size(0, 38), Margin = new Padding(4), Tag = "NO_LOCALIZE;NO_NUMBER" };
