@@ -20,7 +20,8 @@ namespace SchiesssportManagerW
         /// </summary>
         private void NewCompetition(bool confirm)
         {
-            if (confirm)
+            // At start there is no open competition and so nothing to confirm.
+            if (confirm && current != null)
             {
                 if (!W1805ConfirmParticipantDraft("Neuer Wettkampf")) return;
                 if (dirtyTrackingEnabled && hasUnsavedChanges && W500Localization.ShowMessage("Ungespeicherte Änderungen verwerfen und einen neuen Wettkampf anlegen?", "Ungespeicherte Änderungen", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
@@ -224,7 +225,7 @@ namespace SchiesssportManagerW
             txtGuestClubSummary.Visible = multiple;
             btnEditGuestClubs.Visible = multiple;
             if (multiple) txtGuestClubSummary.BringToFront(); else cmbGuestClub.BringToFront();
-            if (lblGuestClubs != null) lblGuestClubs.Text = "W-01.60  " + W500Localization.ProgramText(multiple ? "Gastvereine" : "Gastverein");
+            if (lblGuestClubs != null) lblGuestClubs.Text = "W-01.60  " + W500Localization.ProgramText(multiple ? "Gastvereine" : "Gastverein") + (string.IsNullOrWhiteSpace(GetFieldHelp("Gastvereine")) ? "" : "  [?]");
             UpdateGuestClubSummary();
         }
 
@@ -323,6 +324,14 @@ namespace SchiesssportManagerW
             isLoadingControls = true;
             try { FillChoices(cmbDistance, AllowedStandDistances(), ""); cmbDistance.Text = keep; }
             finally { isLoadingControls = oldLoading; }
+            // The W-02 info line follows a typed distance too (attached once).
+            cmbDistance.TextChanged -= DistanceTextChanged;
+            cmbDistance.TextChanged += DistanceTextChanged;
+        }
+
+        private void DistanceTextChanged(object sender, EventArgs e)
+        {
+            CheckStandAvailability();
         }
 
         /// <summary>
