@@ -516,6 +516,9 @@ namespace SchiesssportManagerW
                     // on every watcher pass is unnecessary and can make clicks
                     // appear delayed.
                     if (IsHiddenDashboardRouteHost(form)) continue;
+                    // Under Mono a message box is a managed form that draws its text in black;
+                    // like the native one under Windows it keeps the system colours.
+                    if (form.GetType().DeclaringType == typeof(MessageBox)) continue;
                     // Avoid manually recursing through every child again on each
                     // watcher pass. A form is recursively prepared only after it
                     // is new, after a child was added, or after a real theme change.
