@@ -424,6 +424,16 @@ namespace SchiesssportManagerW
             finally { w1805SelectionGuard = false; }
             if (!proceed) { SelectParticipantRow(selectedParticipantId); return; }
             ParticipantResult participant = current.Participants.FirstOrDefault(x => x != null && x.Id == id);
+            // The chosen participant is locked at the server before its fields open; the one
+            // left is released. A refused lock keeps the previous row.
+            string lockMessage;
+            if (participant != null && !W6100MultiUser.TryAcquireParticipantLock(current.Id, participant.Id, out lockMessage))
+            {
+                W500Localization.ShowMessage(lockMessage, "Eintrag wechseln", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                SelectParticipantRow(selectedParticipantId);
+                return;
+            }
+            if (participant != null && !string.IsNullOrWhiteSpace(selectedParticipantId)) W6100MultiUser.ReleaseParticipantLock(current.Id, selectedParticipantId);
             if (participant != null) W1805LoadParticipantToFields(participant);
             SelectParticipantRow(selectedParticipantId);
         }
