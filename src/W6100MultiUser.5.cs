@@ -357,6 +357,9 @@ namespace SchiesssportManagerW
                 // The file is written before the in-memory key is replaced. If writing throws, the
                 // previous key and session stay as they were.
                 WriteProtectedPairingFile(clientPairingFile, normalized, "ARBEITSPLATZ");
+                // A running session is logged out with the previous key first, so the server does
+                // not keep this installation as still signed in.
+                DisconnectClient(true);
                 lock (gate)
                 {
                     clientProtocolKey = DeriveProtocolKey(normalized);
