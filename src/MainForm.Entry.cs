@@ -330,6 +330,13 @@ namespace SchiesssportManagerW
                 W500Localization.ShowMessage("Bitte zuerst in W-04 einen Eintrag auswählen.", "Kein Eintrag ausgewählt", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
+            // The lock is renewed before saving; after a reconnect the new session takes it again.
+            string lockMessage;
+            if (!W6100MultiUser.TryAcquireParticipantLock(current.Id, participant.Id, out lockMessage))
+            {
+                W500Localization.ShowMessage(lockMessage, "W-03.81 Ausgewählten Eintrag speichern", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             if (!TryReadParticipantFields(participant)) return;
             participant.Revision = Math.Max(1, participant.Revision) + 1;
             PersistParticipantChange();
