@@ -58,6 +58,8 @@ namespace SchiesssportManagerW
                     }
                     memberPage.Text = W500Localization.ProgramText("Schützen (") + members.Rows.Count + ")";
                     startPage.Text = W500Localization.ProgramText("Starts (") + starts.Rows.Count + ")";
+                    // Refilled rows come back with the first one selected; the composer must not take it as a choice.
+                    members.ClearSelection();
                 };
                 FlowLayoutPanel actions = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, Padding = new Padding(0, 8, 0, 0) };
                 Button import = MakeButton("Mitglieder-CSV importieren", delegate { if (ImportMembersCsv()) reload(); });
