@@ -374,7 +374,7 @@ namespace SchiesssportManagerW
             list.FormattingEnabled = true;
             list.Format += (sender, e) =>
             {
-                string original = Convert.ToString(e.ListItem) ?? string.Empty;
+                string original = Convert.ToString(e.Value) ?? string.Empty;
                 string translated;
                 TryTranslateFormattedText(original, out translated);
                 if (!string.Equals(translated, original, StringComparison.Ordinal))
