@@ -710,6 +710,9 @@ namespace SchiesssportManagerW
 		            else if (control is NumericUpDown || control is DateTimePicker)
                 {
                     control.BackColor = t.SurfaceAlt; control.ForeColor = t.Text;
+                    // Mono paints the date box white whatever its BackColor, so there its text
+                    // keeps the system colour.
+                    if (control is DateTimePicker && Type.GetType("Mono.Runtime") != null) control.ForeColor = SystemColors.WindowText;
                 }
 		            else if (control is ListBox || control is CheckedListBox)
                 {
