@@ -713,6 +713,8 @@ namespace SchiesssportManagerW
                     // Mono paints the date box white whatever its BackColor, so there its text
                     // keeps the system colour.
                     if (control is DateTimePicker && Type.GetType("Mono.Runtime") != null) control.ForeColor = SystemColors.WindowText;
+                    // Mono draws right-aligned digits under the spin buttons.
+                    if (control is NumericUpDown && Type.GetType("Mono.Runtime") != null) ((NumericUpDown)control).TextAlign = HorizontalAlignment.Left;
                 }
 		            else if (control is ListBox || control is CheckedListBox)
                 {
