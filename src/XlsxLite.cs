@@ -61,14 +61,9 @@ namespace SchiesssportManagerW
             {
                 Uri workbookUri = PackUriHelper.CreatePartUri(new Uri("/xl/workbook.xml", UriKind.Relative));
                 PackagePart workbookPart = package.CreatePart(workbookUri, "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml", CompressionOption.Maximum);
-                package.CreateRelationship(workbookUri, TargetMode.Internal, OfficeDocumentRelationship, "rId1");
 
                 Uri stylesUri = PackUriHelper.CreatePartUri(new Uri("/xl/styles.xml", UriKind.Relative));
                 PackagePart stylesPart = package.CreatePart(stylesUri, "application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml", CompressionOption.Maximum);
-                // Worksheet relationships use "rId1" to "rId3", so the styles relationship needs a
-                // distinct id on the same workbook part. The package-level "rId1" sits on a
-                // different source and does not clash.
-                workbookPart.CreateRelationship(new Uri("styles.xml", UriKind.Relative), TargetMode.Internal, StylesRelationship, "rIdStyles");
                 WriteXml(stylesPart, BuildStyles());
 
                 var sheetNames = new[] { L("Schützen"), L("Starts"), L("Hinweise") };
@@ -81,12 +76,18 @@ namespace SchiesssportManagerW
                     )
                 );
                 WriteXml(workbookPart, workbook);
+                // Each part holds its XML before a relationship is created on or to it: Mono's
+                // packaging reads the part when a relationship is added and fails on an empty one.
+                package.CreateRelationship(workbookUri, TargetMode.Internal, OfficeDocumentRelationship, "rId1");
+                // Worksheet relationships use "rId1" to "rId3", so the styles relationship needs a
+                // distinct id on the same workbook part. The package-level "rId1" sits on a
+                // different source and does not clash.
+                workbookPart.CreateRelationship(new Uri("styles.xml", UriKind.Relative), TargetMode.Internal, StylesRelationship, "rIdStyles");
 
                 for (int i = 0; i < sheetNames.Length; i++)
                 {
                     Uri sheetUri = PackUriHelper.CreatePartUri(new Uri("/xl/worksheets/sheet" + (i + 1) + ".xml", UriKind.Relative));
                     PackagePart sheetPart = package.CreatePart(sheetUri, "application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml", CompressionOption.Maximum);
-                    workbookPart.CreateRelationship(new Uri("worksheets/sheet" + (i + 1) + ".xml", UriKind.Relative), TargetMode.Internal, WorksheetRelationship, "rId" + (i + 1));
                     XDocument sheet;
                     // The sheet builder is chosen by position, so this order must follow
                     // sheetNames.
@@ -94,6 +95,7 @@ namespace SchiesssportManagerW
                     else if (i == 1) sheet = BuildStartsSheet(competitionName, competitionDate, hostClub, guestClub, version);
                     else sheet = BuildInfoSheet();
                     WriteXml(sheetPart, sheet);
+                    workbookPart.CreateRelationship(new Uri("worksheets/sheet" + (i + 1) + ".xml", UriKind.Relative), TargetMode.Internal, WorksheetRelationship, "rId" + (i + 1));
                 }
                 package.Flush();
             }

@@ -7,6 +7,7 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using System.Text;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using Xunit;
 
 namespace SchiesssportManagerW.Tests
@@ -171,6 +172,39 @@ namespace SchiesssportManagerW.Tests
             Assert.Contains("Signatur", result.Message);
             W6328DocumentCatalog catalog; string error;
             Assert.False(W6328DocumentUpdater.TryLoadActiveCatalog(out catalog, out error) && catalog.Revision == 9);
+        }
+
+        [Fact]
+        public void ExcelTemplateFilledWithTwoShootersIsReadBack()
+        {
+            string path = Path.Combine(temp, "meldung.xlsx");
+            XlsxLite.WriteRegistrationTemplate(path, "Frühjahrspokal", new DateTime(2026, 4, 18), "SV Nord", "SV Süd", "1.0");
+            FillRows(path, "xl/worksheets/sheet1.xml", new[] { "S1", "Anna", "Adler" }, new[] { "S2", "Bernd", "Berg" });
+            FillRows(path, "xl/worksheets/sheet2.xml", new[] { "S1", "K2" }, new[] { "S2", "K18" });
+
+            RegistrationImportFile import = XlsxLite.ReadRegistrationTemplate(path);
+            Assert.Equal("Frühjahrspokal", import.CompetitionName);
+            Assert.Equal(new DateTime(2026, 4, 18), import.CompetitionDate);
+            Assert.Equal("SV Süd", import.GuestClub);
+            Assert.Equal(new[] { "S1|Anna|Adler", "S2|Bernd|Berg" }, import.MemberRows.Select(r => r["Melde-ID"] + "|" + r["Vorname"] + "|" + r["Nachname"]));
+            Assert.Equal(new[] { "S1|K2", "S2|K18" }, import.StartRows.Select(r => r["Melde-ID"] + "|" + r["Disziplin"]));
+        }
+
+        /// <summary>Types rows under the header row 7 of a sheet, as a guest club fills the template.</summary>
+        private static void FillRows(string path, string sheet, params string[][] rows)
+        {
+            using (ZipArchive zip = new ZipArchive(File.Open(path, FileMode.Open), ZipArchiveMode.Update))
+            {
+                ZipArchiveEntry entry = zip.GetEntry(sheet);
+                XDocument doc;
+                using (Stream s = entry.Open()) doc = XDocument.Load(s);
+                XNamespace ns = doc.Root.Name.Namespace;
+                XElement data = doc.Descendants(ns + "sheetData").Single();
+                for (int r = 0; r < rows.Length; r++)
+                    data.Add(new XElement(ns + "row", new XAttribute("r", 8 + r), rows[r].Select((v, c) => new XElement(ns + "c", new XAttribute("r", (char)('A' + c) + (8 + r).ToString()), new XAttribute("t", "inlineStr"), new XElement(ns + "is", new XElement(ns + "t", v))))));
+                entry.Delete();
+                using (Stream s = zip.CreateEntry(sheet).Open()) doc.Save(s);
+            }
         }
 
         private static string Zip(string path, string entry, string text)
