@@ -33,11 +33,12 @@ namespace SchiesssportManagerW
 
         /// <summary>
         /// Builds one input per series (W-02.71) in rows that fit the panel width. Typed values
-        /// are kept for the series that still exist.
+        /// are kept for the series that still exist; an untouched W-03 stays untouched.
         /// </summary>
         private void RebuildSeriesValueInputs()
         {
             if (pnlSeriesValues == null || numSeriesCount == null) return;
+            bool untouched = !W1805HasParticipantDraft();
             List<string> values = seriesValueInputs.Select(x => x.Text).ToList();
             int count = (int)numSeriesCount.Value;
             bool oldLoading = isLoadingControls;
@@ -81,6 +82,7 @@ namespace SchiesssportManagerW
                 isLoadingControls = oldLoading;
             }
             UpdateTotalDisplay();
+            if (untouched) W1805MarkParticipantDraftClean();
         }
 
         private void SetSeriesValueInputs(List<decimal> values)

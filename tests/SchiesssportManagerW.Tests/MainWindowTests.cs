@@ -150,6 +150,8 @@ namespace SchiesssportManagerW.Tests
                     Assert.Equal(2m, Get<NumericUpDown>(form, "numSeriesCount").Value);
                     Assert.Equal("25 m", Get<ComboBox>(form, "cmbDistance").Text);
                     Assert.Equal(2, Get<List<TextBox>>(form, "seriesValueInputs").Count);
+                    // Fewer series inputs than the default four: an untouched W-03 is no draft.
+                    Assert.False((bool)Call(form, "W1805HasParticipantDraft"));
 
                     // W-03: Anna and Bernd tie at 91; Bernd's smaller tie distance puts him ahead.
                     Enter(form, "1", "Anna", "Alt", "45", "46", 7m);
