@@ -250,6 +250,7 @@ namespace SchiesssportManagerW {
                         string recoveryError = RecoverFailedDataMutation(before, catalogError, "Katalogimport");
                         throw new InvalidOperationException(catalogError.Message + recoveryError, catalogError);
                     }
+                    RefreshDisciplineChoices(true, false);
                     W500Localization.ShowMessage("Die geprüften Katalogergänzungen wurden ohne Überschreiben vorhandener Daten übernommen.\n\nSicherung: " + backupFilename, "Katalog aktualisiert", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 } catch (Exception ex) { W500Localization.ShowMessage("Katalogpaket abgelehnt.\n\n" + ex.Message, "Katalogimport fehlgeschlagen", MessageBoxButtons.OK, MessageBoxIcon.Error); }
             }
