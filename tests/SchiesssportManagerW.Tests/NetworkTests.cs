@@ -1,10 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Authentication;
+using System.Text;
 using System.Xml.Serialization;
 using Xunit;
 
@@ -90,6 +94,7 @@ namespace SchiesssportManagerW.Tests
         public NetworkFixture()
         {
             Server = NewWorkstation(false);
+            MakeBrowserKey(roots[0]);
             ServerInfo = Server.StartServer();
             Client = NewWorkstation(true);
             ClientConnect = Client.Connect(ServerInfo[0]);
@@ -114,6 +119,21 @@ namespace SchiesssportManagerW.Tests
             AppDomain domain = AppDomain.CreateDomain("W-" + domains.Count, null, new AppDomainSetup { ApplicationBase = program });
             domains.Add(domain);
             return (NetworkAgent)domain.CreateInstanceAndUnwrap(typeof(NetworkAgent).Assembly.FullName, typeof(NetworkAgent).FullName);
+        }
+
+        /// <summary>
+        /// stubs/make-browser-key.sh puts the browser view's key into the product root's DATEN, as
+        /// Mono cannot make the certificate itself.
+        /// </summary>
+        private static void MakeBrowserKey(string root)
+        {
+            string repo = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(repo, "stubs", "make-browser-key.sh"))) repo = Path.GetDirectoryName(repo);
+            using (Process script = Process.Start(new ProcessStartInfo("bash", "\"" + Path.Combine(repo, "stubs", "make-browser-key.sh") + "\" \"" + root + "\"") { UseShellExecute = false }))
+            {
+                script.WaitForExit();
+                if (script.ExitCode != 0) throw new InvalidOperationException("make-browser-key.sh: " + script.ExitCode);
+            }
         }
 
         public void Dispose()
@@ -181,6 +201,22 @@ namespace SchiesssportManagerW.Tests
             Assert.Contains("abgelaufen", late.Message);
         }
 
+        [Fact]
+        public void TheBrowserViewAnswersAndLogsInOnlyWithTheServersCode()
+        {
+            Assert.StartsWith("HTTP/1.1 200", Browser("GET", "/", null, null));
+            string wrong = net.ServerInfo[0].StartsWith("A", StringComparison.Ordinal) ? "BBBB-BBBB-BBBB-BBBB" : "AAAA-AAAA-AAAA-AAAA";
+            string login = "{{\"code\":\"{0}\",\"installationId\":\"" + Guid.NewGuid().ToString("N") + "\",\"name\":\"Testbrowser\"}}";
+            Assert.StartsWith("HTTP/1.1 403", Browser("POST", "/api/login", null, String.Format(login, wrong)));
+            string reply = Browser("POST", "/api/login", null, String.Format(login, net.ServerInfo[0]));
+            Assert.StartsWith("HTTP/1.1 200", reply);
+            string cookie = reply.Split(new[] { "\r\n" }, StringSplitOptions.None).First(x => x.StartsWith("Set-Cookie: ", StringComparison.Ordinal)).Substring(12).Split(';')[0];
+            string competition = Browser("GET", "/api/competition?id=" + net.ServerInfo[1], cookie, null);
+            Assert.StartsWith("HTTP/1.1 200", competition);
+            Assert.Contains("Anna Muster", competition);
+            Assert.Contains("Bert Beispiel", competition);
+        }
+
         private static object Private(string name, params object[] args)
         {
             return typeof(W6100MultiUser).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
@@ -215,6 +251,31 @@ namespace SchiesssportManagerW.Tests
                 byte[] head = ReadExactly(stream, 4);
                 byte[] body = ReadExactly(stream, IPAddress.NetworkToHostOrder(BitConverter.ToInt32(head, 0)));
                 using (MemoryStream reply = new MemoryStream(body)) return (W6100WireMessage)serializer.Deserialize(reply);
+            }
+        }
+
+        /// <summary>
+        /// One HTTPS request to W1's browser view on loopback and the raw reply; W1's self-signed
+        /// certificate is taken unchecked for this connection only.
+        /// </summary>
+        private static string Browser(string method, string target, string cookie, string json)
+        {
+            using (TcpClient client = new TcpClient())
+            {
+                client.Connect(IPAddress.Loopback, W6100MultiUser.BrowserPort);
+                client.ReceiveTimeout = 15000;
+                using (SslStream ssl = new SslStream(client.GetStream(), false, (sender, certificate, chain, errors) => true))
+                {
+                    ssl.AuthenticateAsClient("127.0.0.1", null, SslProtocols.Tls12, false);
+                    string site = "127.0.0.1:" + W6100MultiUser.BrowserPort;
+                    byte[] body = Encoding.UTF8.GetBytes(json ?? "");
+                    byte[] head = Encoding.ASCII.GetBytes(method + " " + target + " HTTP/1.1\r\nHost: " + site + "\r\nOrigin: https://" + site + "\r\n"
+                        + (cookie == null ? "" : "Cookie: " + cookie + "\r\n")
+                        + (json == null ? "" : "Content-Type: application/json\r\nContent-Length: " + body.Length + "\r\n") + "\r\n");
+                    ssl.Write(head, 0, head.Length);
+                    ssl.Write(body, 0, body.Length);
+                    using (StreamReader reader = new StreamReader(ssl, Encoding.UTF8)) return reader.ReadToEnd();
+                }
             }
         }
 
