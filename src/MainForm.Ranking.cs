@@ -60,17 +60,46 @@ namespace SchiesssportManagerW
                 }
                 if (data.Settings != null && string.Equals(data.Settings.PrintMode, "Direct", StringComparison.OrdinalIgnoreCase))
                 {
-                    document.Print();
+                    PrintThroughPrinter(document);
                     return;
                 }
                 using (PrintDialog dialog = new PrintDialog { Document = document, UseEXDialog = true, AllowSomePages = false })
                 {
-                    if (dialog.ShowDialog(owner) == DialogResult.OK) document.Print();
+                    if (dialog.ShowDialog(owner) == DialogResult.OK) PrintThroughPrinter(document);
                 }
             }
             catch (Exception ex)
             {
                 W500Localization.ShowMessage("Der Druck konnte nicht ausgeführt werden.\n\n" + ex.Message, "Drucken", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+        }
+
+        /// <summary>
+        /// Prints through the framework's printer controller with its status dialog and gives the
+        /// document its own controller back: Mono's print preview leaves its preview controller on
+        /// the document and prints into it whenever it draws the pages again. Under Mono the
+        /// printer's graphics (libgdiplus) draws text as if the page's 1/100 inch were points, 1.39
+        /// times too large and too far out, while lines sit right; in points scaled by 0.72 both
+        /// agree.
+        /// </summary>
+        internal static void PrintThroughPrinter(PrintDocument document)
+        {
+            PrintController previous = document.PrintController;
+            document.PrintController = new PrintControllerWithStatusDialog(Type.GetType("Mono.Runtime") != null ? new MonoPrinterPoints() : new StandardPrintController());
+            try { document.Print(); }
+            finally { document.PrintController = previous; }
+        }
+
+        private sealed class MonoPrinterPoints : StandardPrintController
+        {
+            public override Graphics OnStartPage(PrintDocument document, PrintPageEventArgs e)
+            {
+                Graphics graphics = base.OnStartPage(document, e);
+                // Mono hands the same graphics to every page, so the scale is set, not added.
+                graphics.PageUnit = GraphicsUnit.Point;
+                graphics.ResetTransform();
+                graphics.ScaleTransform(0.72f, 0.72f);
+                return graphics;
             }
         }
 

@@ -412,7 +412,7 @@ namespace SchiesssportManagerW
                         if (dialog.ShowDialog(this) != DialogResult.OK) return;
                     }
                 }
-                document.Print();
+                MainForm.PrintThroughPrinter(document);
             }
         }
 
