@@ -69,14 +69,33 @@ namespace SchiesssportManagerW
 
                 // The note file is written after the copy. From then on the target contains files,
                 // so later starts return at the check above.
-                CopyDirectoryRecursive(foundSource, target);
-                File.WriteAllText(
-                    Path.Combine(target, "DATENKOPIE-IN-STABILEN-W-DATENORDNER.txt"),
-                    "Beim ersten Start von W-2.4.0.0 wurden vorhandene W-Daten ausschließlich als Kopie in den dauerhaft gleichbleibenden Datenordner übernommen." + "\r\n" +
-                    "Die vorhandene Installation und ihr Datenordner bleiben unverändert." + "\r\n" +
-                    "Quelle: " + foundSource + "\r\n" +
-                    "Ziel: " + target + "\r\n" +
-                    "Zeit: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"));
+                try
+                {
+                    CopyDirectoryRecursive(foundSource, target);
+                    File.WriteAllText(
+                        Path.Combine(target, "DATENKOPIE-IN-STABILEN-W-DATENORDNER.txt"),
+                        "Beim ersten Start von W-2.4.0.0 wurden vorhandene W-Daten ausschließlich als Kopie in den dauerhaft gleichbleibenden Datenordner übernommen." + "\r\n" +
+                        "Die vorhandene Installation und ihr Datenordner bleiben unverändert." + "\r\n" +
+                        "Quelle: " + foundSource + "\r\n" +
+                        "Ziel: " + target + "\r\n" +
+                        "Zeit: " + DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"));
+                }
+                catch
+                {
+                    // The target held no files before the copy, so an incomplete copy is removed
+                    // again and the next start repeats the migration.
+                    try
+                    {
+                        if (Directory.Exists(target))
+                        {
+                            Directory.Delete(target, true);
+                        }
+                    }
+                    catch
+                    {
+                    }
+                    throw;
+                }
             }
             catch (Exception ex)
             {
