@@ -133,6 +133,8 @@ namespace SchiesssportManagerW
             {
                 InvitationCampaignRecord liveCampaign = workingSnapshot.InvitationCampaigns.FirstOrDefault(x => x != null && x.Id == campaign.Id);
                 string folderNotice;
+                if (string.IsNullOrWhiteSpace(archiveFolder) && !string.IsNullOrWhiteSpace(campaign.OutputFolder) && !string.Equals(campaign.OutputFolder, originalOutputFolder, StringComparison.OrdinalIgnoreCase))
+                    archiveFolder = string.Equals(Path.GetFileName(campaign.OutputFolder), "Ausgabe", StringComparison.OrdinalIgnoreCase) ? Path.GetDirectoryName(campaign.OutputFolder) : campaign.OutputFolder;
                 // The snapshot record is only redirected when the folder really was moved and
                 // could not be moved back.
                 if (!TryRestoreW2007OutputFolder(archiveFolder, originalOutputFolder, out folderNotice) && liveCampaign != null && !string.IsNullOrWhiteSpace(archiveFolder))
