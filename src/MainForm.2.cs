@@ -370,9 +370,9 @@ namespace SchiesssportManagerW
             builder.AppendLine(W500Localization.ProgramText("Schütze: ") + item.SenderName + (string.IsNullOrWhiteSpace(item.UserCode) ? "" : " (" + item.UserCode + ")"));
             builder.AppendLine(W500Localization.ProgramText("Datum/Zeit: ") + item.Date + " " + item.StartTime + (string.IsNullOrWhiteSpace(item.EndTime) ? "" : " – " + item.EndTime));
             builder.AppendLine(W500Localization.ProgramText("Art: ") + SmxMobileTypeText(item.Type) + (string.IsNullOrWhiteSpace(item.ChampionshipLevel) ? "" : " · " + W500Localization.ProgramText(item.ChampionshipLevel)));
-            // This comparison is exact and case-sensitive, unlike the type checks in the filter
-            // and in SmxMobileTypeText.
-            if (item.Type == "meisterschaft")
+            // This comparison ignores case, like the type checks in the filter and in
+            // SmxMobileTypeText.
+            if (string.Equals(item.Type, "meisterschaft", StringComparison.OrdinalIgnoreCase))
                 builder.AppendLine(W500Localization.ProgramText("M / externe Veranstaltung: ") + item.EventName + " · " + item.EventLocation + " · " + item.EventOrganizer + " · " + item.Placement + "/" + item.ParticipantCount);
             builder.AppendLine(W500Localization.ProgramText("Status: ") + item.RecordStatus + " · SMX: " + item.SmxExportId + " · " + W500Localization.ProgramText("Ursprung: ") + item.OriginRecordId + " · " + W500Localization.ProgramText("Eingabeart: ") + item.InputMode);
             builder.AppendLine(W500Localization.ProgramText("Disziplin: ") + W500Localization.ProfileNameText(SmxMobileDisciplineText(item)));
