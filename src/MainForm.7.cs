@@ -127,8 +127,8 @@ public partial class MainForm : Form
     private static string[] ReadCsvLinesUtf8First(string path)
     {
         // Strict UTF-8 that throws on invalid bytes, so files saved in the Windows ANSI code page
-        // are re-read with Encoding.Default instead of being decoded with replacement characters.
+        // are re-read with the current culture's ANSI code page instead of being decoded with replacement characters.
         try{return System.IO.File.ReadAllLines(path,new System.Text.UTF8Encoding(false,true));}
-        catch(System.Text.DecoderFallbackException){return System.IO.File.ReadAllLines(path,System.Text.Encoding.Default);}
+        catch(System.Text.DecoderFallbackException){return System.IO.File.ReadAllLines(path,System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage));}
     }
 }

@@ -85,6 +85,11 @@ namespace SchiesssportManagerW.Tests
             Assert.Equal(2, data.Members.Count);
             Assert.Equal("bernd@example.org", data.Members.Single(x => x.FirstName == "Bernd").Email);
             Assert.Single(data.Clubs, x => x == "SV Nord");
+
+            // A file saved in the Windows ANSI code page keeps its umlauts.
+            File.WriteAllText(csv, "Vorname*;Nachname*;Verein\r\nJürgen;Müller;SV Nord\r\n", Encoding.GetEncoding(1252));
+            ImportCsv(form, data, csv);
+            Assert.Equal("Müller", data.Members.Single(x => x.FirstName == "Jürgen").LastName);
         }
 
         [Fact]
