@@ -168,7 +168,7 @@ namespace SchiesssportManagerW
                     // In every other case a code that matches another record, ignoring case, is
                     // refused. The record being edited is excluded by reference. With nothing
                     // selected, every record counts.
-                    if (!foreignVariant && data.CustomDisciplines.Any(delegate(CustomDisciplineRecord x) { return !object.ReferenceEquals(x, selected) && string.Equals(x.Code, edited.Code, StringComparison.OrdinalIgnoreCase); }))
+                    if (!foreignVariant && data.CustomDisciplines.Any(delegate(CustomDisciplineRecord x) { return x != null && !object.ReferenceEquals(x, selected) && string.Equals(x.Code, edited.Code, StringComparison.OrdinalIgnoreCase); }))
                     {
                         W500Localization.ShowMessage(W6400Text.T("CodeAlreadyExists"));
                         return;
@@ -199,7 +199,10 @@ namespace SchiesssportManagerW
                         W500Localization.ShowMessage(dialog, W6400Text.T("DisciplineChangeFailed") + "\r\n\r\n" + ex.Message + rollbackResult, W6400Text.T("CustomDisciplineEditor"), MessageBoxButtons.OK, MessageBoxIcon.Error);
                         return;
                     }
+                    CustomDisciplineRecord savedRecord = selected;
                     refresh();
+                    selected = savedRecord;
+                    list.SelectedItem = savedRecord;
                     RefreshDisciplineChoices(true, false);
                     saveMessage = createdForeignVariant ? W6400Text.T("ForeignVariantSaved") : W6400Text.T("CustomDisciplineSaved");
                     // The user is told the assigned code, because it replaced the one typed in.
@@ -253,7 +256,7 @@ namespace SchiesssportManagerW
             int next = 0;
             foreach (CustomDisciplineRecord record in data.CustomDisciplines)
             {
-                Match match = Regex.Match(record.Code ?? "", @"(\d+)$");
+                Match match = Regex.Match(record == null ? "" : (record.Code ?? ""), @"(\d+)$");
                 int value;
                 // A digit group too large for int fails TryParse and is skipped.
                 if (match.Success && int.TryParse(match.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out value)) next = Math.Max(next, value);
