@@ -36,8 +36,9 @@ namespace SchiesssportManagerW
                     // Only championship records expose event, placement and participant fields.
                     // Every other type edits only the note. keys and labels must stay the same
                     // length and order.
-                    string[] keys = session.Type == "meisterschaft" ? new[] { "eventName", "eventOrganizer", "eventLocation", "championshipLevel", "placement", "participantCount", "note" } : new[] { "note" };
-                    string[] labels = session.Type == "meisterschaft" ? new[] { "Veranstaltung", "Veranstalter", "Ort", "Meisterschaftsebene/Turnierart", "Platzierung", "Teilnehmerzahl", "Bemerkung" } : new[] { "Bemerkung" };
+                    bool championship = W1101Performance.TypeKey(session.Type) == "meisterschaft";
+                    string[] keys = championship ? new[] { "eventName", "eventOrganizer", "eventLocation", "championshipLevel", "placement", "participantCount", "note" } : new[] { "note" };
+                    string[] labels = championship ? new[] { "Veranstaltung", "Veranstalter", "Ort", "Meisterschaftsebene/Turnierart", "Platzierung", "Teilnehmerzahl", "Bemerkung" } : new[] { "Bemerkung" };
                     Dictionary<string, TextBox> inputs = new Dictionary<string, TextBox>(StringComparer.OrdinalIgnoreCase);
                     for (int i = 0; i < keys.Length; i++)
                     {
