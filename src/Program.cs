@@ -217,7 +217,7 @@ namespace SchiesssportManagerW {
                 competitionBox.Items.Clear();
                 // Newest competition first. Selecting index 0 raises SelectedIndexChanged, which
                 // builds the first set of series inputs.
-                foreach (var c in data.Competitions.OrderByDescending(x => x.Date)) competitionBox.Items.Add(new CompetitionChoice(c));
+                if (data.Competitions != null) foreach (var c in data.Competitions.OrderByDescending(x => x.Date)) competitionBox.Items.Add(new CompetitionChoice(c));
                 if (competitionBox.Items.Count > 0) competitionBox.SelectedIndex = 0;
                 club.Items.Clear();
                 // Without an organization list, the plain club names are offered. Otherwise only
