@@ -284,10 +284,10 @@ namespace SchiesssportManagerW
             string name = template.Name ?? "";
             // The prefix test ignores case. "Standard – sportlich" and the French "Standard –
             // sportif" both match, so the standard texts are chosen.
-            bool standard = name.StartsWith("Standard", StringComparison.OrdinalIgnoreCase);
+            bool standard = name.StartsWith("Standard", StringComparison.OrdinalIgnoreCase) || Array.IndexOf(Texts["Standard – sportlich"], name) >= 0;
             // Also accepts the English prefix "Short", so a record that was last saved with the
             // English name "Short and friendly" still maps to the short template.
-            bool shortTemplate = name.StartsWith("Kurz", StringComparison.OrdinalIgnoreCase) || name.StartsWith("Short", StringComparison.OrdinalIgnoreCase);
+            bool shortTemplate = name.StartsWith("Kurz", StringComparison.OrdinalIgnoreCase) || name.StartsWith("Short", StringComparison.OrdinalIgnoreCase) || Array.IndexOf(Texts["Kurz und freundlich"], name) >= 0;
             // Any name that is neither standard nor short is treated as formal. For example,
             // "Formell" and "Formal" both select the formal texts.
             string baseName = standard ? "Standard – sportlich" : shortTemplate ? "Kurz und freundlich" : "Formell";

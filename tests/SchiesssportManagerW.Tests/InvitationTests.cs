@@ -106,6 +106,14 @@ namespace SchiesssportManagerW.Tests
         }
 
         [Fact]
+        public void BuiltInTemplatesLastSavedUnderTheirDutchNamesKeepTheirTexts()
+        {
+            W500Localization.SetLanguage(0);
+            Assert.Equal("Standard – sportlich", W2007Text.LocalizeBuiltIn(new W2007InvitationTemplateRecord { Id = "a", Name = "Standaard – sportief", BuiltIn = true }).Name);
+            Assert.Equal("Kurz und freundlich", W2007Text.LocalizeBuiltIn(new W2007InvitationTemplateRecord { Id = "b", Name = "Kort en vriendelijk", BuiltIn = true }).Name);
+        }
+
+        [Fact]
         public void CampaignWithPackagesAttachesAWsxTheGuestClubCanRead()
         {
             InvitationCampaignRecord campaign = Campaign(true, "SV Nord", "nord@example.org");
