@@ -144,7 +144,7 @@ internal static class W1101Exchange {
                 // BaseRevision 0 means no base, and BaseChecksum must then be empty. Any other
                 // base needs a valid hash; the comparison with "" never holds and only makes
                 // RequireHash run. The base may not exceed Revision.
-                int baseRevision = Revision(item, "BaseRevision", true); var baseChecksum = Text(item, "BaseChecksum"); if (baseRevision > revision || (baseRevision == 0 ? baseChecksum != "" : RequireHash(baseChecksum) == "")) throw new InvalidDataException("Ungültiger Ausgangsstand.");
+                int baseRevision = Revision(item, "BaseRevision", true); var baseChecksum = Text(item, "BaseChecksum").ToLowerInvariant(); if (baseRevision > revision || (baseRevision == 0 ? baseChecksum != "" : RequireHash(baseChecksum) == "")) throw new InvalidDataException("Ungültiger Ausgangsstand.");
                 // An unchanged revision must carry unchanged content. The envelope RecordStatus
                 // and the snapshot's recordStatus must agree, and a withdrawal needs WithdrawnAt.
                 if (revision == baseRevision && !string.Equals(baseChecksum, checksum, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Inhalt wurde ohne neue Revision geändert."); RequireTime(Text(item, "CreatedAt")); RequireTime(Text(item, "ModifiedAt")); bool witdrawn = IsWithdrawn(Text(item, "RecordStatus")); if (Text(snapshot, "recordStatus") != (witdrawn ? "zurueckgezogen" : "aktiv")) throw new InvalidDataException("Rücknahmestatus und Inhalt widersprechen sich."); if (witdrawn) RequireTime(Text(item, "WithdrawnAt"));

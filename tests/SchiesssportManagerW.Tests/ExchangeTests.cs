@@ -154,6 +154,34 @@ namespace SchiesssportManagerW.Tests
         }
 
         [Fact]
+        public void UpdateWithAnUpperCaseBaseChecksumIsAChangeNotAConflict()
+        {
+            AppData data = new AppData();
+            string file = WriteMobilePackage("m.smx");
+            Import(FormWith(data), file);
+            // W edited the record to revision 2 and returned it; M's revision 3 builds on that.
+            MobileSessionRecord local = data.MobileSessions.Single(x => x.Id == "a2");
+            local.Revision = 2;
+            local.ContentChecksum = W1101Exchange.Hash(W1101Exchange.Canonical(Snapshot("2026-03-01", "total", "in W")));
+            SmxJsonNode package = SmxJsonParser.Parse(File.ReadAllText(file, Encoding.UTF8));
+            SmxJsonNode record = package.Get("Records").ArrayItems[1];
+            SmxJsonNode snapshot = Snapshot("2026-03-01", "total", "nachgetragen");
+            W1101Exchange.Set(record, "Revision", W1101Exchange.Number(3));
+            W1101Exchange.Set(record, "BaseRevision", W1101Exchange.Number(2));
+            W1101Exchange.Set(record, "BaseChecksum", W1101Exchange.String(local.ContentChecksum.ToUpperInvariant()));
+            W1101Exchange.Set(record, "ContentChecksum", W1101Exchange.String(W1101Exchange.Hash(W1101Exchange.Canonical(snapshot))));
+            W1101Exchange.Set(record, "SessionSnapshot", snapshot);
+            W1101Exchange.Set(package, "ExportId", W1101Exchange.String("export-2"));
+            package.Properties.RemoveAll(x => x.Name == "Checksum");
+            W1101Exchange.Set(package, "Checksum", W1101Exchange.String(W1101Exchange.Hash(package.ToCompactJson(true))));
+            List<W1101ExchangePreview> items;
+            FormWith(data).W1101ReadSmxPackage(Write("update.smx", package.ToCompactJson(false)), out items);
+            W1101ExchangePreview update = items.Single(x => x.Existing != null && x.Existing.Id == "a2");
+            Assert.Equal("geändert", update.Status);
+            Assert.False(update.Conflict);
+        }
+
+        [Fact]
         public void ChangedValueIsRefusedForItsChecksum()
         {
             string file = WriteMobilePackage("m.smx");
