@@ -132,6 +132,18 @@ namespace SchiesssportManagerW
                     state.ExistingFrame = false;
                     changed = true;
                 }
+                if (state.RegionAttached)
+                {
+                    control.SizeChanged -= UpdateRoundedRegion;
+                    state.RegionAttached = false;
+                    Region previous = control.Region;
+                    control.Region = null;
+                    if (previous != null)
+                    {
+                        previous.Dispose();
+                    }
+                    changed = true;
+                }
             }
             Panel panel = control as Panel;
             if (panel != null && panel.BorderStyle != BorderStyle.None)
