@@ -217,6 +217,7 @@ namespace SchiesssportManagerW
                 Padding=new Padding(3,3,3,10), Font=new Font("Segoe UI",10.5f), AutoEllipsis=false
             };
             var tabs = new TabControl { Dock=DockStyle.Fill, Tag="NO_LOCALIZE", Font=new Font("Segoe UI",11) };
+            var fonts = new List<Font> { note.Font, tabs.Font };
             for (int i = 0; i < 3; i++)
             {
                 var page = new TabPage(c.Tabs[i]) { Padding=new Padding(6), Tag="NO_LOCALIZE" };
@@ -227,6 +228,7 @@ namespace SchiesssportManagerW
                     BorderStyle=System.Windows.Forms.BorderStyle.None
                 };
                 page.Controls.Add(text); tabs.TabPages.Add(page);
+                fonts.Add(text.Font);
             }
             var bar = new FlowLayoutPanel {
                 Dock=DockStyle.Fill, AutoSize=true, FlowDirection=System.Windows.Forms.FlowDirection.RightToLeft,
@@ -238,6 +240,7 @@ namespace SchiesssportManagerW
             bar.Controls.Add(close);
             root.Controls.Add(note,0,0); root.Controls.Add(tabs,0,1); root.Controls.Add(bar,0,2);
             form.Controls.Add(root);
+            form.Disposed += delegate { foreach (var f in fonts) f.Dispose(); };
             return form;
         }
         internal static void Show(IWin32Window owner)
