@@ -54,6 +54,7 @@ namespace SchiesssportManagerW
             Size = new Size(1240, 780);
             MinimumSize = new Size(980, 620);
             AutoScaleMode = AutoScaleMode.Dpi;
+            FormClosed += (a, b) => { Image shown = logoPreview == null ? null : logoPreview.Image; if (logoPreview != null) logoPreview.Image = null; if (shown != null) shown.Dispose(); previewRecordId = ""; previewRevision = -1; previewLogoData = ""; };
             // Order matters. Controls must exist before RefreshFilters fills them, and RefreshGrid
             // reads the filter selections. ApplyReadOnly runs last so its status text replaces the
             // one UpdatePreview wrote.
@@ -586,7 +587,15 @@ namespace SchiesssportManagerW
                 sb.AppendLine("Beispiel-Schützenverein;BSV;Musterweg 1;12345;Beispielstadt;Hessen;DSB;Hessischer Schützenverband;;https://beispiel.de;info@beispiel.de;Erika Beispiel;Schriftführerin;erika@beispiel.de;01234 56789;Sportleiter | Max Beispiel | sport@beispiel.de;E-Mail-Programm;12.08.2026;;BSV Beispiel;Vom Verein bereitgestellt");
                 // new UTF8Encoding(true) writes a byte order mark, which the import's ReadAllLines
                 // skips.
-                File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
+                try
+                {
+                    File.WriteAllText(dialog.FileName, sb.ToString(), new UTF8Encoding(true));
+                }
+                catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
+                {
+                    W500Localization.ShowMessage("Die CSV-Vorlage konnte nicht gespeichert werden.\n\n" + exception.Message, "CSV-Vorlage", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    return;
+                }
                 W500Localization.ShowMessage("CSV-Vorlage wurde erstellt.");
             }
         }
