@@ -19,6 +19,7 @@ namespace SchiesssportManagerW
             if (data == null) return;
             if (data.Organizations == null) data.Organizations = new List<OrganizationRecord>();
             if (data.Memberships == null) data.Memberships = new List<MembershipRecord>();
+            if (data.Members == null) data.Members = new List<MemberRecord>();
             if (data.ImportLogs == null) data.ImportLogs = new List<ImportLogRecord>();
             if (data.DemoGroups == null) data.DemoGroups = new List<DemoGroupRecord>();
             if (data.Settings == null) data.Settings = StandSettings.CreateDefaults();
