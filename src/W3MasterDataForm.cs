@@ -406,7 +406,7 @@ namespace SchiesssportManagerW
                         dialog.UseEXDialog = true;
                         dialog.AllowCurrentPage = false;
                         dialog.AllowSelection = false;
-                        dialog.AllowSomePages = true;
+                        dialog.AllowSomePages = false;
                         // Cancelling returns without printing; the using block still disposes the
                         // document.
                         if (dialog.ShowDialog(this) != DialogResult.OK) return;
@@ -566,8 +566,9 @@ namespace SchiesssportManagerW
                 parent.DropDownStyle = ComboBoxStyle.DropDownList;
                 // The empty Id stands for no parent and is stored as "".
                 parent.Items.Add(new OrganizationChoice("", "– keine übergeordnete Organisation –"));
-                // The organization being edited is left out so it cannot be its own parent.
-                foreach (OrganizationRecord candidate in data.Organizations.Where(x => x != null && x.Id != working.Id).OrderBy(x => W3DataTools.OrganizationPath(data, x)))
+                // The organization being edited and its descendants are left out so it cannot be
+                // its own parent or ancestor.
+                foreach (OrganizationRecord candidate in data.Organizations.Where(x => x != null && x.Id != working.Id && !IsDescendantOf(x, working.Id)).OrderBy(x => W3DataTools.OrganizationPath(data, x)))
                     parent.Items.Add(new OrganizationChoice(candidate.Id, W3DataTools.OrganizationPath(data, candidate)));
                 SelectChoice(parent, working.ParentId);
                 TextBox region = TextField(working.Region);
@@ -683,6 +684,20 @@ namespace SchiesssportManagerW
                     RefreshOrganizations();
                 }
             }
+        }
+
+        private bool IsDescendantOf(OrganizationRecord candidate, string ancestorId)
+        {
+            var seen = new HashSet<string>();
+            string parentId = candidate.ParentId;
+            while (!String.IsNullOrWhiteSpace(parentId) && seen.Add(parentId))
+            {
+                if (parentId == ancestorId) return true;
+                OrganizationRecord next = data.Organizations.FirstOrDefault(x => x != null && x.Id == parentId);
+                if (next == null) return false;
+                parentId = next.ParentId;
+            }
+            return false;
         }
 
         private void DeleteSelectedOrganization()
@@ -871,9 +886,9 @@ namespace SchiesssportManagerW
                 ComboBox organization = new ComboBox();
                 organization.Dock = DockStyle.Fill;
                 organization.DropDownStyle = ComboBoxStyle.DropDownList;
-                // Only active organizations are offered; when the membership's organization is not
-                // among them, SelectChoice falls back to the first entry.
-                foreach (var org in data.Organizations.Where(x => x != null && x.Active).OrderBy(x => W3DataTools.OrganizationPath(data, x)))
+                // Active organizations and the membership's current one are offered; when the
+                // membership's organization is not among them, SelectChoice falls back to the first entry.
+                foreach (var org in data.Organizations.Where(x => x != null && (x.Active || x.Id == working.OrganizationId)).OrderBy(x => W3DataTools.OrganizationPath(data, x)))
                     organization.Items.Add(new OrganizationChoice(org.Id, W3DataTools.OrganizationPath(data, org)));
                 TextBox federation = TextField("");
                 federation.ReadOnly = true;
