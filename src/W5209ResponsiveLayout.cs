@@ -218,7 +218,9 @@ namespace SchiesssportManagerW {
             try {
                 // Shrinks the font by 5% with a floor of 7 points; for example 9pt becomes 8.55pt.
                 // The Compacted table limits this to once per control.
-                if (control.Font != null && control.Font.SizeInPoints > 7f) {
+                bool inheritsCompactedFont = control.Parent != null && Compacted.TryGetValue(control.Parent, out marker)
+                    && control.Font != null && control.Font.Equals(control.Parent.Font);
+                if (!inheritsCompactedFont && control.Font != null && control.Font.SizeInPoints > 7f) {
                     control.Font = new Font(control.Font.FontFamily, Math.Max(7f, control.Font.SizeInPoints * 0.95f),
                         control.Font.Style, GraphicsUnit.Point);
                 }

@@ -168,6 +168,19 @@ namespace SchiesssportManagerW.Tests
             Assert.Equal(96, MainForm.W2309LogicalMillimetres(25.4));
         }
 
+        [Fact]
+        public void CompactLayoutShrinksInheritedFontsOnlyOnce()
+        {
+            using (Form form = new Form { Font = new Font("Segoe UI", 10f) })
+            {
+                Panel outer = new Panel(), inner = new Panel();
+                Label label = new Label { Text = "Tiefe Beschriftung" };
+                inner.Controls.Add(label); outer.Controls.Add(inner); form.Controls.Add(outer);
+                W5209ResponsiveLayout.Apply(form);
+                Assert.Equal(9.5f, label.Font.SizeInPoints, 2);
+            }
+        }
+
         private static string ProjectRoot()
         {
             DirectoryInfo folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
