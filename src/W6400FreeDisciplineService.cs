@@ -247,7 +247,9 @@ namespace SchiesssportManagerW
                 // written, so a rejected record leaves no file behind.
                 ValidateTransferText(record.Code, record.Name, record.WeaponType, record.Caliber, record.Distance, record.TimeText, record.Position, record.Target, record.Note, record.RuleVersion, record.PoolRevision);
                 ValidateTransferText((record.AlternativeNames ?? new List<string>()).ToArray());
-                envelope.Disciplines.Add(ToTransfer(record));
+                W6400DisciplineTransfer transfer = ToTransfer(record);
+                ValidateTransfer(transfer);
+                envelope.Disciplines.Add(transfer);
             }
             envelope.PayloadSha256 = PayloadHash(envelope.ExporterCustomerId, envelope.CreatedUtc, envelope.Disciplines);
             WriteXmlAtomically(path, envelope);
