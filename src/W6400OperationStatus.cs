@@ -331,6 +331,7 @@ namespace SchiesssportManagerW
                 settings.Encoding = new UTF8Encoding(false);
                 settings.Indent = true;
                 settings.NewLineChars = "\r\n";
+                settings.NewLineHandling = NewLineHandling.Entitize;
                 using (MemoryStream memory = new MemoryStream())
                 {
                     using (XmlWriter writer = XmlWriter.Create(memory, settings))
