@@ -500,7 +500,8 @@ namespace SchiesssportManagerW
                 List<string> values = rows[rowIndex - 1];
                 foreach (XElement cell in row.Elements(SpreadsheetNs + "c"))
                 {
-                    int colIndex = ColumnIndex((string)cell.Attribute("r") ?? "A1");
+                    string cellReference = (string)cell.Attribute("r");
+                    int colIndex = cellReference == null ? values.Count + 1 : ColumnIndex(cellReference);
                     // Cells are padded with "" up to their column, so row values stay aligned with
                     // header positions. A second cell with the same column overwrites the first.
                     if (colIndex > MaxSheetColumns) continue;
