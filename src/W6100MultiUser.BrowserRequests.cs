@@ -91,7 +91,7 @@ namespace SchiesssportManagerW
         /// </summary>
         private static bool IsBrowserHostAllowed(string host)
         {
-            if(host==null||host.Length>260)return false; string port=":"+52101.ToString(); if(!host.EndsWith(port,StringComparison.Ordinal))return false;
+            if(host==null||host.Length>260)return false; string port=":"+BrowserPort.ToString(); if(!host.EndsWith(port,StringComparison.Ordinal))return false;
             lock(gate)return browserHosts.Contains(host.Substring(0,host.Length-port.Length));
         }
         /// <summary>

@@ -143,7 +143,7 @@ namespace SchiesssportManagerW
 
                     tcpListener = new TcpListener(System.Net.IPAddress.Any, TcpPort);
                     tcpListener.Start(16);
-                    discoveryListener = new UdpClient(52101)
+                    discoveryListener = new UdpClient(DiscoveryPort)
                     {
                         EnableBroadcast = true
                     };

@@ -473,7 +473,7 @@ namespace SchiesssportManagerW
                         return NewResponse(false, "Zu viele gleichzeitige Datensatzsperren.");
                     // Four locks per session matches the maximum of four records per SAVE_RESULTS
                     // batch.
-                    if (recordLocks.Values.Where(delegate(W6100LockInfo x) { return x.SessionId == session.SessionId; }).Count() >= 4 && !recordLocks.ContainsKey(request.LockKey))
+                    if (recordLocks.Values.Where(delegate(W6100LockInfo x) { return x.SessionId == session.SessionId; }).Count() >= MaximumLocksPerSession && !recordLocks.ContainsKey(request.LockKey))
                         return NewResponse(false, "Dieser Arbeitsplatz hält bereits die maximal zulässige Anzahl von Datensatzsperren.");
                     bool locked = AcquireLock(request.LockKey, session.SessionId, session.ComputerName, out error);
                     W6100WireMessage response = NewResponse(locked, error);
@@ -631,7 +631,7 @@ namespace SchiesssportManagerW
             // Any exception aborts the whole batch. Because the caller passes a clone, changes
             // already made to earlier records in the batch are discarded with it. Four records per
             // save matches the four locks a session may hold.
-            if (batch.Updates.Count < 1 || batch.Updates.Count > 4) throw new InvalidDataException("Pro Speichervorgang sind ein bis vier Ergebnisdatensätze zulässig.");
+            if (batch.Updates.Count < 1 || batch.Updates.Count > MaximumResultUpdates) throw new InvalidDataException("Pro Speichervorgang sind ein bis vier Ergebnisdatensätze zulässig.");
             HashSet<string> seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             int changed = 0;
             foreach (W6100ResultUpdate update in batch.Updates)

@@ -84,7 +84,7 @@ namespace SchiesssportManagerW
                 W6100IpAdmissionInfo admission; if (!ipAdmissions.TryGetValue(address, out admission)) { admission = new W6100IpAdmissionInfo { HelloWindowUtc = now }; ipAdmissions.Add(address, admission); }
                 // At most 6 simultaneous connections are allowed per address. Every successful
                 // enter must be paired with ExitConnection.
-                if (admission.ActiveConnections >= 6) return false;
+                if (admission.ActiveConnections >= MaximumConnectionsPerAddress) return false;
                 admission.ActiveConnections++; admission.LastSeenUtc = now; return true;
             }
         }
@@ -346,7 +346,7 @@ namespace SchiesssportManagerW
         {
             if (!W1703EditionConfig.RequiresClientRole) { message = "Ein Arbeitsplatz-Code wird ausschließlich auf W2 eingelesen."; return false; }
             string normalized = NormalizePairingCode(code);
-            if (normalized.Length != 16 || normalized.Any(c => PairingAlphabet.IndexOf(c) < 0))
+            if (normalized.Length != PairingCodeLength || normalized.Any(c => PairingAlphabet.IndexOf(c) < 0))
             {
                 message = "Der Arbeitsplatz-Code muss aus genau 16 zulässigen Buchstaben/Ziffern bestehen.";
                 return false;
@@ -416,7 +416,7 @@ namespace SchiesssportManagerW
             {
                 try { code = NormalizePairingCode(ReadProtectedPairingFile(serverPairingFile, "SERVER")); }
                 catch (Exception ex) { throw new InvalidDataException("Der geschützte Server-Paarungscode ist beschädigt oder gehört nicht zu diesem Windows-Benutzer. Er wird nicht unbemerkt ersetzt.", ex); }
-                if (code.Length != 16 || code.Any(c => PairingAlphabet.IndexOf(c) < 0)) throw new InvalidDataException("Der geschützte Server-Paarungscode ist ungültig. Er wird nicht unbemerkt ersetzt.");
+                if (code.Length != PairingCodeLength || code.Any(c => PairingAlphabet.IndexOf(c) < 0)) throw new InvalidDataException("Der geschützte Server-Paarungscode ist ungültig. Er wird nicht unbemerkt ersetzt.");
             }
             else
             {
@@ -446,7 +446,7 @@ namespace SchiesssportManagerW
                     return;
                 }
                 string code = NormalizePairingCode(ReadProtectedPairingFile(clientPairingFile, "ARBEITSPLATZ"));
-                if (code.Length != 16 || code.Any(c => PairingAlphabet.IndexOf(c) < 0)) throw new InvalidDataException("Der gespeicherte Arbeitsplatz-Code ist ungültig.");
+                if (code.Length != PairingCodeLength || code.Any(c => PairingAlphabet.IndexOf(c) < 0)) throw new InvalidDataException("Der gespeicherte Arbeitsplatz-Code ist ungültig.");
                 clientProtocolKey = DeriveProtocolKey(code);
             }
             catch
@@ -472,7 +472,7 @@ namespace SchiesssportManagerW
         private static string FormatPairingCode(string code)
         {
             string normalized = NormalizePairingCode(code);
-            if (normalized.Length != 16) return normalized;
+            if (normalized.Length != PairingCodeLength) return normalized;
             // Sixteen characters become four groups of four joined by hyphens, 19 characters in
             // total. Any other length is returned unformatted.
             return string.Join("-", Enumerable.Range(0, 4).Select(i => normalized.Substring(i * 4, 4)));
@@ -481,7 +481,7 @@ namespace SchiesssportManagerW
         private static string GeneratePairingCode()
         {
             byte[] raw = RandomBytes(16);
-            char[] result = new char[16];
+            char[] result = new char[PairingCodeLength];
             // Masking with 31 yields indexes 0 to 31, so PairingAlphabet must hold at least 32
             // characters and only the first 32 are used. Sixteen characters give 80 random bits.
             for (int i = 0; i < result.Length; i++) result[i] = PairingAlphabet[raw[i] & 31];

@@ -77,7 +77,7 @@ namespace SchiesssportManagerW
             report.AppendLine(Line("TotalWorkstations",W6320ProLicense.TotalWorkstations.ToString(CultureInfo.CurrentCulture)));
             report.AppendLine(Line("NetworkAvailable",YesNo(System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable())));
             report.AppendLine(Line("NetworkRole",W6400Text.NetworkRoleText(W6100MultiUser.ActiveRole)));report.AppendLine(Line("NetworkStatus",W6100MultiUser.StatusMessage));
-            report.AppendLine(Line("TcpPort",52100.ToString(CultureInfo.InvariantCulture)));report.AppendLine(Line("UdpPort",52101.ToString(CultureInfo.InvariantCulture)));
+            report.AppendLine(Line("TcpPort",W6100MultiUser.TcpPort.ToString(CultureInfo.InvariantCulture)));report.AppendLine(Line("UdpPort",W6100MultiUser.DiscoveryPort.ToString(CultureInfo.InvariantCulture)));
             report.AppendLine();report.AppendLine(W6400Text.T("SectionDocuments"));
             W6328DocumentCatalog catalog;string documentError;
             if(W6328DocumentUpdater.TryLoadActiveCatalog(out catalog,out documentError))
