@@ -50,8 +50,7 @@ namespace SchiesssportManagerW {
                 // Null counts as empty, and dropping CR makes CRLF and LF break alike. An empty
                 // line still yields one element, so blank lines are kept.
                 foreach (string value in source) foreach (string raw in (value ?? "").Replace("\r", "").Split('\n')) {
-                    string line = raw;
-                    string remaining = line;
+                    string remaining = raw;
                     // A do-while loop, so an empty line still produces one empty row.
                     do {
                         int length = remaining.Length;
@@ -175,8 +174,8 @@ namespace SchiesssportManagerW {
             // A null language means DE, and a region suffix is dropped, so "en-US" gives EN.
             // KURZANLEITUNG and AUSFUEHRLICH are accepted for KURZ and KOMPLETT, and a null role
             // matches nothing. On every failure the outputs stay "" and 0.
-            path = ""; pages = 0; string lang=(language??"DE").Trim().ToUpperInvariant(); int dash=lang.IndexOf('-'); if(dash>0)lang=lang.Substring(0,dash); string doc=(role??"").Trim().ToUpperInvariant(); if(doc=="KURZANLEITUNG")doc="KURZ"; if(doc=="AUSFUEHRLICH")doc="KOMPLETT";
-            Entry matched=null; foreach(Entry d in Documents) if(d.Language==lang&&d.Role==doc){matched=d;break;} if(matched==null)return false;
+            path = ""; pages = 0; string lang=(language??"DE").Trim().ToUpperInvariant(); int dash=lang.IndexOf('-'); if(dash>0)lang=lang.Substring(0,dash); string roleKey=(role??"").Trim().ToUpperInvariant(); if(roleKey=="KURZANLEITUNG")roleKey="KURZ"; if(roleKey=="AUSFUEHRLICH")roleKey="KOMPLETT";
+            Entry matched=null; foreach(Entry d in Documents) if(d.Language==lang&&d.Role==roleKey){matched=d;break;} if(matched==null)return false;
             // The length check comes first, so files that cannot match are never hashed. Access,
             // I/O and crypto errors count as a failed check; other exceptions propagate.
             try { string candidate=Path.Combine(OpenDocumentFolderPath,matched.Language,matched.FileName); FileInfo info=new FileInfo(candidate); if(!info.Exists || info.Length!=matched.Bytes) return false; string hash; using(FileStream file=new FileStream(candidate,FileMode.Open,FileAccess.Read,FileShare.Read)) using(SHA256 sha=SHA256.Create()){ byte[] raw=sha.ComputeHash(file); System.Text.StringBuilder hex=new System.Text.StringBuilder(raw.Length*2); foreach(byte b in raw)hex.Append(b.ToString("x2",System.Globalization.CultureInfo.InvariantCulture)); hash=hex.ToString(); } if(!string.Equals(hash,matched.Sha256,StringComparison.Ordinal))return false; path=candidate; pages=matched.Pages; return true; } catch(IOException) { return false; } catch(UnauthorizedAccessException) { return false; } catch(System.Security.SecurityException) { return false; } catch(System.Security.Cryptography.CryptographicException) { return false; }

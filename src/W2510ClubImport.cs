@@ -33,8 +33,7 @@ namespace SchiesssportManagerW
         }
         internal static W2510ClubImportPlan Read(AppData source, string path)
         {
-            string text = File.ReadAllText(path, new UTF8Encoding(false, true));
-            return Create(source, text, path);
+            return Create(source, File.ReadAllText(path, new UTF8Encoding(false, true)), path);
         }
         internal static W2510ClubImportPlan Create(AppData source, string csv, string sourceFile)
         {

@@ -260,14 +260,14 @@ namespace SchiesssportManagerW
             XElement worksheet = new XElement(SpreadsheetNs + "worksheet");
             // The dimension covers the validated range even when fewer rows hold data.
             worksheet.Add(new XElement(SpreadsheetNs + "dimension", new XAttribute("ref", "A1:" + ColumnName(columnCount) + Math.Max(maxRow, rows.Count).ToString())));
-            XElement sheetViews = new XElement(SpreadsheetNs + "sheetView", new XAttribute("workbookViewId", "0"));
+            XElement sheetView = new XElement(SpreadsheetNs + "sheetView", new XAttribute("workbookViewId", "0"));
             if (freezeAtRow > 0)
             {
                 // ySplit freezes rows 1 to freezeAtRow; the scrollable pane begins on the next
                 // row.
-                sheetViews.Add(new XElement(SpreadsheetNs + "pane", new XAttribute("ySplit", freezeAtRow), new XAttribute("topLeftCell", "A" + (freezeAtRow + 1)), new XAttribute("activePane", "bottomLeft"), new XAttribute("state", "frozen")));
+                sheetView.Add(new XElement(SpreadsheetNs + "pane", new XAttribute("ySplit", freezeAtRow), new XAttribute("topLeftCell", "A" + (freezeAtRow + 1)), new XAttribute("activePane", "bottomLeft"), new XAttribute("state", "frozen")));
             }
-            worksheet.Add(new XElement(SpreadsheetNs + "sheetViews", sheetViews));
+            worksheet.Add(new XElement(SpreadsheetNs + "sheetViews", sheetView));
             worksheet.Add(new XElement(SpreadsheetNs + "sheetFormatPr", new XAttribute("defaultRowHeight", "18")));
             XElement cols = new XElement(SpreadsheetNs + "cols");
             for (int i = 0; i < columnCount; i++)
@@ -548,8 +548,7 @@ namespace SchiesssportManagerW
                 {
                     string header = headers[i];
                     if (string.IsNullOrWhiteSpace(header)) continue;
-                    string value = i < values.Count ? (values[i] ?? "").Trim() : "";
-                    dict[header] = value;
+                    dict[header] = i < values.Count ? (values[i] ?? "").Trim() : "";
                 }
                 result.Add(dict);
             }
@@ -576,8 +575,7 @@ namespace SchiesssportManagerW
             for (int i = 0; i < rows.Count; i++)
             {
                 List<string> normalized = rows[i].Select(NormalizeHeader).ToList();
-                bool allFound = requiredHeaders.All(h => normalized.Any(x => string.Equals(x, h, StringComparison.OrdinalIgnoreCase)));
-                if (allFound) return i + 1;
+                if (requiredHeaders.All(h => normalized.Any(x => string.Equals(x, h, StringComparison.OrdinalIgnoreCase)))) return i + 1;
             }
             return -1;
         }
