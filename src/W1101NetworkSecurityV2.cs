@@ -75,14 +75,14 @@ namespace SchiesssportManagerW
             }
             // Diese wenigen Berichte enthalten Laufdaten; Vorlage übersetzen,
             // dynamischen deutschen Rest streng bis zum Trennzeichen übernehmen.
-            System.Text.RegularExpressions.Match second =
+            System.Text.RegularExpressions.Match connectedMatch =
                 System.Text.RegularExpressions.Regex.Match(text, @"^W1-SERVER AKTIV · ([0-9]+) von ([0-9]+) W2-Arbeitsplätzen angemeldet$");
             // For example, "W1-SERVER AKTIV · 2 von 5 W2-Arbeitsplätzen angemeldet" in "en"
             // becomes "W1 SERVER ACTIVE · 2 of 5 W2 workstations connected". The regex literal
             // must stay equal to ConnectedTemplate.
-            if (second.Success)
+            if (connectedMatch.Success)
             {
-                result = string.Format(Text[ConnectedTemplate][index - 1], second.Groups[1].Value, second.Groups[2].Value);
+                result = string.Format(Text[ConnectedTemplate][index - 1], connectedMatch.Groups[1].Value, connectedMatch.Groups[2].Value);
                 return true;
             }
             // Only the prefix is translated; the reason that follows it stays as given.
@@ -95,11 +95,11 @@ namespace SchiesssportManagerW
             // Handles a known message, a blank line (CRLF CRLF), then a second message. The head
             // must be an exact key and non-empty. The tail goes through a recursive call, which
             // splits any further separators and keeps unknown text unchanged.
-            int previousBreak = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
-            if (previousBreak > 0 && Text.TryGetValue(text.Substring(0, previousBreak), out parts))
+            int firstBreak = text.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            if (firstBreak > 0 && Text.TryGetValue(text.Substring(0, firstBreak), out parts))
             {
                 string meldung;
-                TryTranslate(text.Substring(previousBreak + 4), language, out meldung);
+                TryTranslate(text.Substring(firstBreak + 4), language, out meldung);
                 result = parts[index - 1] + "\r\n\r\n" + meldung;
                 return true;
             }

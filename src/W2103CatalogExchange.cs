@@ -104,14 +104,14 @@ namespace SchiesssportManagerW
                     throw new InvalidDataException("Der Masterkatalog enthält unzulässige persönliche Daten.");
             }
             HashSet<string> ids = new HashSet<string>(StringComparer.Ordinal);
-            HashSet<string> keys2 = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> profileKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (SmxJsonNode profile in payload.Get("Disciplines").ArrayItems)
             {
                 foreach (string key in new[] { "id", "federation", "weaponType", "code", "name" })
                     if (profile.Get(key) == null || profile.Get(key).Kind != SmxJsonKind.String ||
                         string.IsNullOrWhiteSpace(Text(profile, key)) || Text(profile, key).Length > 512)
                         throw new InvalidDataException("Ungültige Profilidentität im Masterkatalog.");
-                if (!ids.Add(Text(profile, "id")) || !keys2.Add(ProfileKey(profile)))
+                if (!ids.Add(Text(profile, "id")) || !profileKeys.Add(ProfileKey(profile)))
                     throw new InvalidDataException("Doppelte Profilidentität im Masterkatalog.");
             }
             string hash;

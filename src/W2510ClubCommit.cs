@@ -51,8 +51,8 @@ namespace SchiesssportManagerW {
                 candidate = plan.BuildCandidate();
                 fingerprint = W2510ClubImportPlan.Fingerprint(candidate);
                 result = new W2510ClubCommitResult { EditorCopy = W2510ClubImportPlan.Clone(candidate), OtherEditorCopy = W2510ClubImportPlan.Clone(candidate) };
-                string backupName = W1703DataSeparation.ValidateLocalCStoragePolicy(Path.Combine(dataRoot, "Import-Sicherungen"), W2510ClubText.T("Preview"));
-                backup = W6100DataSafety.CreateVerifiedMergedSnapshot(lockedCurrent, backupName, "VOR-VEREINS-CSV");
+                string backupFolder = W1703DataSeparation.ValidateLocalCStoragePolicy(Path.Combine(dataRoot, "Import-Sicherungen"), W2510ClubText.T("Preview"));
+                backup = W6100DataSafety.CreateVerifiedMergedSnapshot(lockedCurrent, backupFolder, "VOR-VEREINS-CSV");
                 AppData backupSnapshot; string backupError;
                 if (!W6100DataSafety.TryLoadVerifiedFullBackup(backup, out backupSnapshot, out backupError) || !String.Equals(W2510ClubImportPlan.Fingerprint(backupSnapshot), plan.OriginalFingerprint, StringComparison.Ordinal))
                     throw new InvalidDataException(W2510ClubText.T("Backup") + "\r\n" + backupError);
@@ -88,7 +88,7 @@ namespace SchiesssportManagerW {
                         W2500LocalState.Track(writer.ToString(), W2500LocalState.LoadSettings());
                     }
                 }
-                catch (Exception perfectError) { result.Warning = Join(result.Warning, W2500Text.T("Title") + ": " + perfectError.Message); }
+                catch (Exception trackingError) { result.Warning = Join(result.Warning, W2500Text.T("Title") + ": " + trackingError.Message); }
                 return result;
             }
             catch (Exception failure) {

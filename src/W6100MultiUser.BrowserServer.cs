@@ -352,7 +352,7 @@ namespace SchiesssportManagerW
                 // A hard 15-second limit on the whole connection, including the TLS handshake. The
                 // timer closes the socket even when a slow client keeps each read inside the
                 // 6-second timeout.
-                using (System.Threading.Timer seal = new System.Threading.Timer(ignored => { try { client.Close(); } catch { } }, null, 15000, Timeout.Infinite))
+                using (System.Threading.Timer connectionDeadline = new System.Threading.Timer(ignored => { try { client.Close(); } catch { } }, null, 15000, Timeout.Infinite))
                 using (SslStream ssl = new SslStream(client.GetStream(), false))
                 {
                     ssl.ReadTimeout = ssl.WriteTimeout = InitialReceiveTimeoutMilliseconds;

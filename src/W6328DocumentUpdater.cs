@@ -53,8 +53,8 @@ namespace SchiesssportManagerW
             W6328DocumentCatalog catalog; string error;
             if (!TryLoadActiveCatalog(out catalog, out error)) return W1101Documents.TryGetDocumentPath(language, role, out path, out pages);
             string lang = (language ?? "DE").Trim().ToUpperInvariant(); int dash = lang.IndexOf('-'); if (dash > 0) lang = lang.Substring(0, dash);
-            string doc = (role ?? "").Trim().ToUpperInvariant(); if (doc == "KURZANLEITUNG") doc = "KURZ"; if (doc == "AUSFUEHRLICH") doc = "KOMPLETT";
-            W6328DocumentDescriptor found = catalog.Find(lang, doc);
+            string roleKey = (role ?? "").Trim().ToUpperInvariant(); if (roleKey == "KURZANLEITUNG") roleKey = "KURZ"; if (roleKey == "AUSFUEHRLICH") roleKey = "KOMPLETT";
+            W6328DocumentDescriptor found = catalog.Find(lang, roleKey);
             if (found == null) return false;
             path = found.FullPath; pages = found.Pages;
             return true;
