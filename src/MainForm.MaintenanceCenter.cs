@@ -586,13 +586,13 @@ namespace SchiesssportManagerW
                 IPEndPoint[] udp = IPGlobalProperties.GetIPGlobalProperties().GetActiveUdpListeners();
                 // These port numbers must stay the same as the ones opened in the firewall rules
                 // below.
-                bool tcpUsed = System.Linq.Enumerable.Any(tcp, delegate(IPEndPoint x) { return x.Port == 52100; });
-                bool udpUsed = System.Linq.Enumerable.Any(udp, delegate(IPEndPoint x) { return x.Port == 52101; });
+                bool tcpUsed = System.Linq.Enumerable.Any(tcp, delegate(IPEndPoint x) { return x.Port == W6100MultiUser.TcpPort; });
+                bool udpUsed = System.Linq.Enumerable.Any(udp, delegate(IPEndPoint x) { return x.Port == W6100MultiUser.DiscoveryPort; });
                 // An occupied port is read as this program's own listener only when this instance
                 // is the server. Otherwise it is reported as used by something else. The owning
                 // process is not checked.
-                text.AppendLine("TCP " + 52100.ToString(CultureInfo.InvariantCulture) + ": " + (tcpUsed ? (W6100MultiUser.IsServer ? W6400Text.T("ServerListening") : W6400Text.T("AlreadyInUse")) : W6400Text.T("LocallyFree")));
-                text.AppendLine("UDP " + 52101.ToString(CultureInfo.InvariantCulture) + ": " + (udpUsed ? (W6100MultiUser.IsServer ? W6400Text.T("SearchListening") : W6400Text.T("AlreadyInUse")) : W6400Text.T("LocallyFree")));
+                text.AppendLine("TCP " + W6100MultiUser.TcpPort.ToString(CultureInfo.InvariantCulture) + ": " + (tcpUsed ? (W6100MultiUser.IsServer ? W6400Text.T("ServerListening") : W6400Text.T("AlreadyInUse")) : W6400Text.T("LocallyFree")));
+                text.AppendLine("UDP " + W6100MultiUser.DiscoveryPort.ToString(CultureInfo.InvariantCulture) + ": " + (udpUsed ? (W6100MultiUser.IsServer ? W6400Text.T("SearchListening") : W6400Text.T("AlreadyInUse")) : W6400Text.T("LocallyFree")));
             }
             catch (Exception ex)
             {

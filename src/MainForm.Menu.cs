@@ -255,7 +255,7 @@ namespace SchiesssportManagerW
             string code = (language ?? "").Trim().ToUpperInvariant();
             int dash = code.IndexOfAny(new[] { '-', '_' });
             if (dash > 0) code = code.Substring(0, dash);
-            return new[] { "DE", "RU", "EN", "NL", "FR", "ES", "PT", "EL" }.Contains(code) ? code : "DE";
+            return DocumentLanguageCodes.Contains(code) ? code : "DE";
         }
 
         private void OpenExternalDocument(string path)
