@@ -85,7 +85,7 @@ namespace SchiesssportManagerW
             foreach (var r in ranking)
             {
                 // Places 1 to 3 start ticked. This matches the preselected "Siegerurkunde",
-                // because setting SelectedIndex at 238 runs before the SelectedIndexChanged
+                // because setting SelectedIndex further down runs before the SelectedIndexChanged
                 // handler is attached and so never reselects.
                 int index = grid.Rows.Add(r.Place <= 3, r.Place, r.Name, r.Club, r.ValueClass, r.Total.ToString("0.##"));
                 grid.Rows[index].Tag = r;
@@ -99,7 +99,7 @@ namespace SchiesssportManagerW
 
             const int certificateActionGap = 5;
             // Two fixed 52-pixel rows hold the range controls and the quick-selection controls.
-            // BindWrappedFlowHeight at 162 sets each bar's height when its content wraps.
+            // BindWrappedFlowHeight further down sets each bar's height when its content wraps.
             var actionsTable = new W10ButtonLiftTableLayoutPanel(5)
             {
                 Dock = DockStyle.Fill,

@@ -296,7 +296,7 @@ namespace SchiesssportManagerW
                 body.Text = GetSavedCertificateBodyText(W500Localization.Canonical(type.Text));
                 W500Localization.ShowMessage("Der Standardtext wurde wiederhergestellt.", "Standardtext", MessageBoxButtons.OK, MessageBoxIcon.Information);
             };
-            // W5207: Manuelle Einzelurkunde benutzt denselben Hochformat-Druckgenerator wie die Serienausgabe.
+            // Manuelle Einzelurkunde benutzt denselben Hochformat-Druckgenerator wie die Serienausgabe.
             Func<PrintDocument> createDocument = delegate
             {
                 CertificatePrintItem item = new CertificatePrintItem
