@@ -292,11 +292,11 @@ namespace SchiesssportManagerW
 
             try
             {
-                bool serverMode = W6100MultiUser.IsClient;
+                bool clientMode = W6100MultiUser.IsClient;
                 AppData savedData = W6100MultiUser.SaveAuthoritativeData(data, w6100LoadedGeneration);
                 // Only when IsClient is true is the returned data adopted; otherwise the in-memory
                 // instance is kept as it is.
-                if (serverMode)
+                if (clientMode)
                 {
                     data = savedData;
                 }

@@ -301,8 +301,8 @@ namespace SchiesssportManagerW
                 GroupBox resultBox = new GroupBox { Text = W1101Text.T("IndividualResults"), Dock = DockStyle.Fill, Tag = "NO_LOCALIZE" }; resultBox.Controls.Add(results);
                 table.Controls.Add(summaryBox, 0, 4); table.Controls.Add(resultBox, 0, 5);
                 FlowLayoutPanel actionsRow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, Tag = "NO_LOCALIZE" };
-                Button closeButton = W1101UiSettings.NewButton("Close"), pdf = W1101UiSettings.NewButton("PrintPdf"), excel = W1101UiSettings.NewButton("ExportCsv");
-                actionsRow.Controls.AddRange(new Control[] { closeButton, pdf, excel }); table.Controls.Add(actionsRow, 0, 6);
+                Button closeButton = W1101UiSettings.NewButton("Close"), pdf = W1101UiSettings.NewButton("PrintPdf"), csv = W1101UiSettings.NewButton("ExportCsv");
+                actionsRow.Controls.AddRange(new Control[] { closeButton, pdf, csv }); table.Controls.Add(actionsRow, 0, 6);
                 bool changing = false;
                 Action refresh = delegate
                 {
@@ -331,7 +331,7 @@ namespace SchiesssportManagerW
                 shooter.SelectedIndexChanged += delegate { refresh(); }; type.SelectedIndexChanged += delegate { refresh(); }; discipline.SelectedIndexChanged += delegate { refresh(); };
                 dates.Period.SelectedIndexChanged += delegate { refresh(); }; dates.From.ValueChanged += delegate { refresh(); }; dates.To.ValueChanged += delegate { refresh(); };
                 pdf.Click += delegate { W1101PrintGrid(results, form.Text + " – " + shooter.Text); };
-                excel.Click += delegate { W1101ExportGridCsv(results); };
+                csv.Click += delegate { W1101ExportGridCsv(results); };
                 closeButton.Click += delegate { form.Close(); };
                 form.CancelButton = closeButton;
                 form.Controls.Add(table); refresh(); W400ThemeManager.ShowDialogPrepared(form, this);
@@ -400,8 +400,8 @@ namespace SchiesssportManagerW
                 table.Controls.Add(grid, 0, 3);
                 TextBox detail = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, Tag = "NO_LOCALIZE" }; table.Controls.Add(detail, 0, 4);
                 FlowLayoutPanel actionsRow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, Tag = "NO_LOCALIZE" };
-                Button closeButton = W1101UiSettings.NewButton("Close"), pdf = W1101UiSettings.NewButton("PrintPdf"), excel = W1101UiSettings.NewButton("ExportCsv");
-                actionsRow.Controls.AddRange(new Control[] { closeButton, pdf, excel }); table.Controls.Add(actionsRow, 0, 5);
+                Button closeButton = W1101UiSettings.NewButton("Close"), pdf = W1101UiSettings.NewButton("PrintPdf"), csv = W1101UiSettings.NewButton("ExportCsv");
+                actionsRow.Controls.AddRange(new Control[] { closeButton, pdf, csv }); table.Controls.Add(actionsRow, 0, 5);
                 string notComparable = W500Localization.ProgramText("nicht vergleichbar");
                 bool changing = false;
                 Action refresh = delegate
@@ -431,7 +431,7 @@ namespace SchiesssportManagerW
                 discipline.SelectedIndexChanged += delegate { refresh(); };
                 dates.Period.SelectedIndexChanged += delegate { refresh(); }; dates.From.ValueChanged += delegate { refresh(); }; dates.To.ValueChanged += delegate { refresh(); };
                 pdf.Click += delegate { W1101PrintGrid(grid, form.Text); };
-                excel.Click += delegate { W1101ExportGridCsv(grid); };
+                csv.Click += delegate { W1101ExportGridCsv(grid); };
                 closeButton.Click += delegate { form.Close(); };
                 form.CancelButton = closeButton;
                 form.Controls.Add(table); refresh(); W400ThemeManager.ShowDialogPrepared(form, this);

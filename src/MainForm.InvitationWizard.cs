@@ -213,7 +213,7 @@ namespace SchiesssportManagerW
                 mode.Items.Add(W2007Text.T("Über mein normales E-Mail-Programm"));
                 mode.Items.Add(W2007Text.T("Nur PDF-Einladungen erstellen"));
                 mode.SelectedIndex = communication.DefaultOutputMode == "PDF" ? 1 : 0;
-                CheckBox global = new CheckBox { Dock = DockStyle.Fill, Text = W2007Text.T("Zusätzlich W-zu-W-Pakete erstellen"), Checked = true };
+                CheckBox createWsxPackages = new CheckBox { Dock = DockStyle.Fill, Text = W2007Text.T("Zusätzlich W-zu-W-Pakete erstellen"), Checked = true };
                 Label previewInfo = new Label
                 {
                     Dock = DockStyle.Fill,
@@ -222,7 +222,7 @@ namespace SchiesssportManagerW
                     Text = "W stellt Einladungen ausschließlich lokal bereit. Beim normalen E-Mailprogramm öffnet W je Verein einen Entwurf; erst Sie lösen dort den Versand aus. Empfängeradressen anderer Vereine bleiben unsichtbar."
                 };
                 AddW2007Row(preview, 0, W2007Text.T("Versandart"), mode);
-                preview.Controls.Add(global, 1, 1);
+                preview.Controls.Add(createWsxPackages, 1, 1);
                 preview.Controls.Add(previewInfo, 0, 3);
                 preview.SetColumnSpan(previewInfo, 2);
                 previewTab.Controls.Add(preview);
@@ -233,13 +233,13 @@ namespace SchiesssportManagerW
                 Button create = MakeButton(W2007Text.T("Einladungen jetzt erstellen"), null, true);
                 showPreview.Click += (s, ev) =>
                 {
-                    InvitationCampaignRecord campaign = BuildW2007Campaign(competitionBox, date, start, deadline, venue, address, disciplines, fee, payment, contact, reply, notes, subject, invitationText, mailBody, mode, global, clubGrid);
+                    InvitationCampaignRecord campaign = BuildW2007Campaign(competitionBox, date, start, deadline, venue, address, disciplines, fee, payment, contact, reply, notes, subject, invitationText, mailBody, mode, createWsxPackages, clubGrid);
                     if (campaign == null) return;
                     ShowTextPreview(W2007Text.T("Vorschau anzeigen"), W2007CampaignPreview(campaign));
                 };
                 create.Click += (s, ev) =>
                 {
-                    InvitationCampaignRecord campaign = BuildW2007Campaign(competitionBox, date, start, deadline, venue, address, disciplines, fee, payment, contact, reply, notes, subject, invitationText, mailBody, mode, global, clubGrid);
+                    InvitationCampaignRecord campaign = BuildW2007Campaign(competitionBox, date, start, deadline, venue, address, disciplines, fee, payment, contact, reply, notes, subject, invitationText, mailBody, mode, createWsxPackages, clubGrid);
                     if (campaign == null) return;
                     if (W500Localization.ShowMessage(W2007CampaignPreview(campaign) + "\r\n\r\nJetzt genau für diese Vereine erstellen?", "8.4 Vorschau und Freigabe", MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
                     ExecuteW2007Campaign(campaign);

@@ -415,7 +415,7 @@ namespace SchiesssportManagerW
                     W500Localization.ShowMessage("Import abgeschlossen.\n\nNeue Schützen: " + memberNew + "\nVorhandene Schützen ergänzt/zugeordnet: " + memberMerged + "\nNeue Starts: " + startNew + "\nDoppelte Starts übersprungen: " + skipped, "Teilnehmermeldung importiert", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         ShowMembersAndStarts();
                     }
-                    catch (Exception mutationEx) { string recoveryError = RecoverFailedDataMutation(before, mutationEx, "Excel-Import"); throw new InvalidOperationException(mutationEx.Message + recoveryError, mutationEx); }
+                    catch (Exception mutationEx) { string recoveryNotice = RecoverFailedDataMutation(before, mutationEx, "Excel-Import"); throw new InvalidOperationException(mutationEx.Message + recoveryNotice, mutationEx); }
                 }
                 catch (Exception ex)
                 {

@@ -196,8 +196,8 @@ namespace SchiesssportManagerW
                 table.Controls.Add(grid, 0, 4);
                 TextBox detail = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, Tag = "NO_LOCALIZE" }; table.Controls.Add(detail, 0, 5);
                 FlowLayoutPanel actionsRow = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = true, Tag = "NO_LOCALIZE" };
-                Button closeButton = W1101UiSettings.NewButton("Close"), returnToM = W1101UiSettings.NewButton("ReturnToM"), edit = W1101UiSettings.NewButton("EditEvent"), pdf = W1101UiSettings.NewButton("PrintPdf"), excel = W1101UiSettings.NewButton("ExportCsv");
-                actionsRow.Controls.AddRange(new Control[] { closeButton, returnToM, edit, pdf, excel }); table.Controls.Add(actionsRow, 0, 6);
+                Button closeButton = W1101UiSettings.NewButton("Close"), returnToM = W1101UiSettings.NewButton("ReturnToM"), edit = W1101UiSettings.NewButton("EditEvent"), pdf = W1101UiSettings.NewButton("PrintPdf"), csv = W1101UiSettings.NewButton("ExportCsv");
+                actionsRow.Controls.AddRange(new Control[] { closeButton, returnToM, edit, pdf, csv }); table.Controls.Add(actionsRow, 0, 6);
                 // While refresh sets include.Checked itself, this flag keeps CheckedChanged from
                 // writing the member's setting back.
                 bool changing = false;
@@ -241,7 +241,7 @@ namespace SchiesssportManagerW
                 // record from the list if it has just been withdrawn.
                 edit.Click += delegate { if (grid.SelectedRows.Count != 1) { MessageBox.Show(form, W1101Text.T("SelectRows"), form.Text); return; } MobileSessionRecord session = grid.SelectedRows[0].Tag as MobileSessionRecord; if (session != null) { W1101EditMobileSession(session); refresh(); } };
                 pdf.Click += delegate { W1101PrintGrid(grid, form.Text); };
-                excel.Click += delegate { W1101ExportGridCsv(grid); };
+                csv.Click += delegate { W1101ExportGridCsv(grid); };
                 closeButton.Click += delegate { form.Close(); };
                 form.CancelButton = closeButton;
                 form.Controls.Add(table); refresh(); W400ThemeManager.ShowDialogPrepared(form, this);

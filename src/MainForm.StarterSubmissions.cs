@@ -163,7 +163,7 @@ namespace SchiesssportManagerW {
                             UpdateW2007FromSubmission(package);
                             SaveData();
                         }
-                        catch (Exception saveError) { string recoveryError = RecoverFailedDataMutation(before, saveError, "Starterimport"); throw new InvalidOperationException(saveError.Message + recoveryError, saveError); }
+                        catch (Exception saveError) { string recoveryNotice = RecoverFailedDataMutation(before, saveError, "Starterimport"); throw new InvalidOperationException(saveError.Message + recoveryNotice, saveError); }
                         W1800ExchangeStoreData store = W1800Storage.LoadExchangeStore(dataDirectory);
                         store.Submissions.Add(package);
                         store.Audit.Add(new W1800ExchangeAuditRecord { Action = "Startermeldung übernommen", PackageId = package.PackageId, ParentPackageId = package.ParentPackageId, CompetitionId = package.CompetitionId, ClubName = package.GuestClubName, Revision = package.Revision, NewRecords = pendingNew, UpdatedRecords = pendingUpdated, RemovedRecords = pendingRemoved, SkippedRecords = pendingSkipped, SourceFile = filename, Details = "Sicherung: " + backupFilename });
@@ -247,8 +247,8 @@ namespace SchiesssportManagerW {
                         data.ImportLogs.Add(new ImportLogRecord { SourceSystem = package.SourceSystem, SourceFile = dialog.FileName, ImportType = "Katalogergänzung 1.0", NewRecords = newDisciplines + newOrganizations, UpdatedRecords = 0, SkippedRecords = duplicateDisciplines + duplicateOrganizations, Details = "Paket " + package.PackageId + "; Sicherung " + backupFilename });
                         SaveData();
                     } catch (Exception catalogError) {
-                        string recoveryError = RecoverFailedDataMutation(before, catalogError, "Katalogimport");
-                        throw new InvalidOperationException(catalogError.Message + recoveryError, catalogError);
+                        string recoveryNotice = RecoverFailedDataMutation(before, catalogError, "Katalogimport");
+                        throw new InvalidOperationException(catalogError.Message + recoveryNotice, catalogError);
                     }
                     RefreshDisciplineChoices(true, false);
                     W500Localization.ShowMessage("Die geprüften Katalogergänzungen wurden ohne Überschreiben vorhandener Daten übernommen.\n\nSicherung: " + backupFilename, "Katalog aktualisiert", MessageBoxButtons.OK, MessageBoxIcon.Information);

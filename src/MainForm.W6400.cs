@@ -148,8 +148,8 @@ namespace SchiesssportManagerW
                             // The backup is written and verified before anything is touched. If it
                             // fails, the catch below shows the error and data stays as it was.
                             string backup = W6100DataSafety.CreateVerifiedMergedSnapshot(data, Path.Combine(dataDirectory, "Import-Sicherungen"), "VOR-FREIE-DISZIPLINEN-IMPORT");
-                            string backupId;
-                            bool backupTracked = W6400OperationStore.RecordBackup(dataDirectory, true, backup, out backupId);
+                            string backupHistoryError;
+                            bool backupTracked = W6400OperationStore.RecordBackup(dataDirectory, true, backup, out backupHistoryError);
                             // The snapshot is the rollback target if saving fails. It is taken
                             // before data.CustomDisciplines is replaced.
                             AppData snapshot = CloneW1800AppData(data);
@@ -175,7 +175,7 @@ namespace SchiesssportManagerW
                             refresh();
                             string historyError;
                             bool historyTracked = W6400OperationStore.RecordEvent(dataDirectory, W6400Text.T("EventCustomDisciplines"), W6400Text.F("EventExchangeImported", Path.GetFileName(dialog.FileName)), out historyError);
-                            if (!backupTracked) report.Messages.Add(W6400Text.F("HistoryRecordFailed", backupId));
+                            if (!backupTracked) report.Messages.Add(W6400Text.F("HistoryRecordFailed", backupHistoryError));
                             if (!historyTracked) report.Messages.Add(W6400Text.F("HistoryRecordFailed", historyError));
                             W500Localization.ShowMessage(form, report.ToDisplayText(), W6400Text.T("ImportTitle"), MessageBoxButtons.OK, report.Conflicts > 0 || !backupTracked || !historyTracked ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
                         }
