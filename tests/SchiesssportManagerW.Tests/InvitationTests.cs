@@ -153,6 +153,57 @@ namespace SchiesssportManagerW.Tests
         }
 
         [Fact]
+        public void SubmissionForAStoredInvitationKeepsItsReservationInTheStore()
+        {
+            W1800StarterPackage invitation = new W1800StarterPackage { PackageType = "Invitation", CompetitionId = "c1", CompetitionName = "Kreismeisterschaft", HostClubName = "SV Gastgeber" };
+            invitation.AllowedDisciplines.Add("LG 10 m"); invitation.AllowedClasses.Add("Damen"); invitation.AllowedStarts.Add("Start 1");
+            W1800ExchangeStoreData store = new W1800ExchangeStoreData();
+            store.Invitations.Add(invitation);
+            W1800Storage.SaveExchangeStore(folder, store);
+            AppData data = new AppData();
+            data.Members.Add(new MemberRecord { Id = "m1", FirstName = "Anna", LastName = "Adler", Club = "SV Nord", Active = true });
+            MainForm form = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
+            GC.SuppressFinalize(form);
+            // Only the Form part is constructed, so the dialogs have a real owner window.
+            typeof(Form).GetConstructor(Type.EmptyTypes).Invoke(form, null);
+            BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+            typeof(MainForm).GetField("dataDirectory", flags).SetValue(form, folder);
+            typeof(MainForm).GetField("data", flags).SetValue(form, data);
+            typeof(MainForm).GetProperty("readOnlyMode", flags).SetValue(form, true);
+            Exception error = null;
+            bool created = false;
+            Thread thread = new Thread(() =>
+            {
+                // Accepts the invitation choice, ticks the member in the grid and creates the file, as a user does.
+                using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 })
+                {
+                    timer.Tick += (s, e) =>
+                    {
+                        foreach (Form open in Application.OpenForms.Cast<Form>().Where(x => x.Visible).ToArray())
+                        {
+                            DataGridView grid = open.Controls.OfType<DataGridView>().FirstOrDefault();
+                            if (open.GetType().Name.Contains("MessageBox")) open.Close();
+                            else if (grid == null) open.DialogResult = DialogResult.OK;
+                            else if (!created) { created = true; grid.Rows[0].Cells["Selected"].Value = true; open.BeginInvoke((Action)open.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Last().PerformClick); }
+                        }
+                    };
+                    timer.Start();
+                    try { typeof(MainForm).GetMethod("CreateW1800SubmissionPackage", flags).Invoke(form, null); }
+                    catch (TargetInvocationException ex) { error = ex.InnerException; }
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Assert.True(thread.Join(TimeSpan.FromMinutes(2)));
+            if (error != null) throw new InvalidOperationException("CreateW1800SubmissionPackage", error);
+
+            W1800ExchangeStoreData read = W1800Storage.LoadExchangeStore(folder);
+            W1800StarterPackage submission = read.Submissions.Single();
+            Assert.Equal("Anna", submission.Entries.Single().FirstName);
+            Assert.Equal(submission.PackageId, read.Invitations.Single().GuestClubReservations.Single().PackageId);
+        }
+
+        [Fact]
         public void ChangedStarterPackageIsRefused()
         {
             W1800StarterPackage package = new W1800StarterPackage { PackageType = "Invitation", CompetitionName = "Kreismeisterschaft" };
