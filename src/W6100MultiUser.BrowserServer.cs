@@ -214,7 +214,7 @@ namespace SchiesssportManagerW
                 byte[] pfx = ProtectedData.Unprotect(blob, keyScope, DataProtectionScope.CurrentUser);
                 try
                 {
-                    browserCertificate = new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
+                    browserCertificate = new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable);
                     // An expired certificate or one without a private key throws, and
                     // TryStartBrowser reports the message.
                     if (!browserCertificate.HasPrivateKey || browserCertificate.NotAfter.ToUniversalTime() <= DateTime.UtcNow)
@@ -272,7 +272,7 @@ namespace SchiesssportManagerW
                         string temp = keyFile + ".new";
                         File.WriteAllBytes(temp, protectedBlob);
                         File.Move(temp, keyFile);
-                        browserCertificate = new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
+                        browserCertificate = new X509Certificate2(pfx, "", X509KeyStorageFlags.Exportable);
                     }
                     finally { Array.Clear(pfx, 0, pfx.Length); }
                 }
