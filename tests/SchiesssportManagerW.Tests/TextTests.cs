@@ -31,6 +31,10 @@ namespace SchiesssportManagerW.Tests
                 Label label = new Label { Text = GermanLabel, Dock = DockStyle.Top, AutoSize = false, Width = 380 };
                 form.Controls.Add(label);
                 W500Localization.SetToolTip(tip, label, GermanTip);
+                // A list bound to objects shows the display member, which has no translation.
+                ComboBox clubs = new ComboBox { DisplayMember = "Value", Dock = DockStyle.Top };
+                clubs.Items.Add(new KeyValuePair<string, string>("c1", "SV Nord"));
+                form.Controls.Add(clubs);
                 timer.Tick += delegate
                 {
                     timer.Stop();
@@ -39,6 +43,7 @@ namespace SchiesssportManagerW.Tests
                         seen.Add(label.Text + "|" + tip.GetToolTip(label));
                         W500Localization.SetLanguage(1);
                         seen.Add(label.Text + "|" + tip.GetToolTip(label));
+                        seen.Add(clubs.GetItemText(clubs.Items[0]));
                         W500Localization.SetLanguage(0);
                         seen.Add(label.Text + "|" + tip.GetToolTip(label));
                     }
@@ -50,7 +55,7 @@ namespace SchiesssportManagerW.Tests
             }
             W500Localization.SetLanguage(0);
             Assert.Null(failure);
-            Assert.Equal(new[] { GermanLabel + "|" + GermanTip, russianLabel + "|" + russianTip, GermanLabel + "|" + GermanTip }, seen.ToArray());
+            Assert.Equal(new[] { GermanLabel + "|" + GermanTip, russianLabel + "|" + russianTip, "SV Nord", GermanLabel + "|" + GermanTip }, seen.ToArray());
         }
 
         [Fact]
