@@ -113,8 +113,8 @@ namespace SchiesssportManagerW {
                     W1800Storage.SaveStarterPackage(dataDirectory, package);
                     W1800ExchangeStoreData exchangeStore = W1800Storage.LoadExchangeStore(dataDirectory);
                     if (string.IsNullOrWhiteSpace(invitation.Id)) invitation.Id = invitation.PackageId;
-                    int storedInvitation = exchangeStore.Invitations.FindIndex(existing => existing.PackageId == invitation.PackageId);
-                    if (storedInvitation < 0) exchangeStore.Invitations.Add(invitation); else exchangeStore.Invitations[storedInvitation] = invitation;
+                    exchangeStore.Invitations.RemoveAll(existing => existing != null && existing.PackageId == invitation.PackageId);
+                    exchangeStore.Invitations.Add(invitation);
                     exchangeStore.Submissions.Add(package);
                     exchangeStore.Audit.Add(new W1800ExchangeAuditRecord { Action = "Startermeldung erzeugt", PackageId = package.PackageId, ParentPackageId = package.ParentPackageId, CompetitionId = package.CompetitionId, ClubName = package.GuestClubName, Revision = package.Revision, NewRecords = package.Entries.Count, Details = "Einladungen " + invitation.PackageId + "; Status offen" });
                     W1800Storage.SaveExchangeStore(dataDirectory, exchangeStore);

@@ -33,15 +33,28 @@ namespace SchiesssportManagerW.Tests
             return campaign;
         }
 
-        /// <summary>
-        /// Runs the 8.0 job ExecuteW2007Campaign on a main window without its start-up (read-only,
-        /// so SaveData writes nothing) and closes message boxes from a timer.
-        /// </summary>
+        /// <summary>Runs the 8.0 job ExecuteW2007Campaign and closes its message boxes.</summary>
         private AppData RunCampaign(InvitationCampaignRecord campaign)
+        {
+            AppData data = new AppData();
+            RunJob(data, "ExecuteW2007Campaign", new object[] { campaign }, open =>
+            {
+                if (!open.GetType().Name.Contains("MessageBox")) return;
+                if (open.InvokeRequired) open.BeginInvoke((Action)open.Close); else open.Close();
+            });
+            return data;
+        }
+
+        /// <summary>
+        /// Runs a MainForm job on a main window without its start-up (read-only, so SaveData
+        /// writes nothing); a timer hands every open form to answer, as a user would.
+        /// </summary>
+        private void RunJob(AppData data, string method, object[] args, Action<Form> answer)
         {
             MainForm form = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
             GC.SuppressFinalize(form);
-            AppData data = new AppData();
+            // Only the Form part is constructed, so the job's dialogs have a real owner window.
+            typeof(Form).GetConstructor(Type.EmptyTypes).Invoke(form, null);
             BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
             typeof(MainForm).GetField("dataDirectory", flags).SetValue(form, folder);
             typeof(MainForm).GetField("data", flags).SetValue(form, data);
@@ -51,21 +64,16 @@ namespace SchiesssportManagerW.Tests
             {
                 using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 })
                 {
-                    timer.Tick += (s, e) =>
-                    {
-                        foreach (Form open in Application.OpenForms.Cast<Form>().Where(x => x.GetType().Name.Contains("MessageBox")).ToArray())
-                            if (open.InvokeRequired) open.BeginInvoke((Action)open.Close); else open.Close();
-                    };
+                    timer.Tick += (s, e) => { foreach (Form open in Application.OpenForms.Cast<Form>().ToArray()) answer(open); };
                     timer.Start();
-                    try { typeof(MainForm).GetMethod("ExecuteW2007Campaign", flags).Invoke(form, new object[] { campaign }); }
+                    try { typeof(MainForm).GetMethod(method, flags).Invoke(form, args); }
                     catch (TargetInvocationException ex) { error = ex.InnerException; }
                 }
             });
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Assert.True(thread.Join(TimeSpan.FromMinutes(2)));
-            if (error != null) throw new InvalidOperationException("ExecuteW2007Campaign", error);
-            return data;
+            if (error != null) throw new InvalidOperationException(method, error);
         }
 
         [Fact]
@@ -162,40 +170,16 @@ namespace SchiesssportManagerW.Tests
             W1800Storage.SaveExchangeStore(folder, store);
             AppData data = new AppData();
             data.Members.Add(new MemberRecord { Id = "m1", FirstName = "Anna", LastName = "Adler", Club = "SV Nord", Active = true });
-            MainForm form = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
-            GC.SuppressFinalize(form);
-            // Only the Form part is constructed, so the dialogs have a real owner window.
-            typeof(Form).GetConstructor(Type.EmptyTypes).Invoke(form, null);
-            BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
-            typeof(MainForm).GetField("dataDirectory", flags).SetValue(form, folder);
-            typeof(MainForm).GetField("data", flags).SetValue(form, data);
-            typeof(MainForm).GetProperty("readOnlyMode", flags).SetValue(form, true);
-            Exception error = null;
             bool created = false;
-            Thread thread = new Thread(() =>
+            // Accepts the invitation choice, ticks the member in the grid and creates the file, as a user does.
+            RunJob(data, "CreateW1800SubmissionPackage", null, open =>
             {
-                // Accepts the invitation choice, ticks the member in the grid and creates the file, as a user does.
-                using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 })
-                {
-                    timer.Tick += (s, e) =>
-                    {
-                        foreach (Form open in Application.OpenForms.Cast<Form>().Where(x => x.Visible).ToArray())
-                        {
-                            DataGridView grid = open.Controls.OfType<DataGridView>().FirstOrDefault();
-                            if (open.GetType().Name.Contains("MessageBox")) open.Close();
-                            else if (grid == null) open.DialogResult = DialogResult.OK;
-                            else if (!created) { created = true; grid.Rows[0].Cells["Selected"].Value = true; open.BeginInvoke((Action)open.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Last().PerformClick); }
-                        }
-                    };
-                    timer.Start();
-                    try { typeof(MainForm).GetMethod("CreateW1800SubmissionPackage", flags).Invoke(form, null); }
-                    catch (TargetInvocationException ex) { error = ex.InnerException; }
-                }
+                if (!open.Visible) return;
+                DataGridView grid = open.Controls.OfType<DataGridView>().FirstOrDefault();
+                if (open.GetType().Name.Contains("MessageBox")) open.Close();
+                else if (grid == null) open.DialogResult = DialogResult.OK;
+                else if (!created) { created = true; grid.Rows[0].Cells["Selected"].Value = true; open.BeginInvoke((Action)open.Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().Last().PerformClick); }
             });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromMinutes(2)));
-            if (error != null) throw new InvalidOperationException("CreateW1800SubmissionPackage", error);
 
             W1800ExchangeStoreData read = W1800Storage.LoadExchangeStore(folder);
             W1800StarterPackage submission = read.Submissions.Single();
